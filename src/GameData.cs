@@ -1,0 +1,9 @@
+using System;
+using System.Collections;
+
+[Serializable]
+internal class GameData
+{
+	public string currentStory;
+	public Hashtable ownedStories;
+}
