@@ -26,6 +26,10 @@ public class Pops : MonoBehaviour
 	public static Dictionary<Route,string> routes = new Dictionary<Route, string>();
     public static string gameId = "blackadder";
 	public static string universe = "mobile";
+	/// <summary>
+	/// The account service address, with {0} for the host part (api, services, files, telemetry).
+	/// </summary>
+	public static string serviceAddress = "https://{0}.publisher.example/";
 	
 	// This and hashing algorithm are used because we don't want to send password in clear text
 	// even though we are communication over HTTPS.
@@ -88,23 +92,23 @@ public class Pops : MonoBehaviour
 		
 		// Cleared first because Dictionary.Add throws on a duplicate key when routes are rebuilt.
 		routes.Clear();
-		routes.Add(Route.LOGIN,	   "https://api.publisher.example/"+SandboxPath()+"accounts/sessions/"+gameId);
-		routes.Add(Route.REGISTER, "https://api.publisher.example/"+SandboxPath()+"accounts/");
-		routes.Add(Route.AUTH,	   "https://api.publisher.example/"+SandboxPath()+"accounts/auth");
+		routes.Add(Route.LOGIN,	   string.Format(serviceAddress, "api")+SandboxPath()+"accounts/sessions/"+gameId);
+		routes.Add(Route.REGISTER, string.Format(serviceAddress, "api")+SandboxPath()+"accounts/");
+		routes.Add(Route.AUTH,	   string.Format(serviceAddress, "api")+SandboxPath()+"accounts/auth");
 		
-		routes.Add(Route.GET_INVENTORY,	   "https://api.publisher.example/"+SandboxPath()+"inventory");
+		routes.Add(Route.GET_INVENTORY,	   string.Format(serviceAddress, "api")+SandboxPath()+"inventory");
 		// Only the login, register, auth and inventory routes take the sandbox prefix; the rest
 		// always point at the same hosts.
-		routes.Add(Route.GET_OFFERS,	   "https://api.publisher.example/bertil/offers/"+gameId+"_stage");
-		routes.Add(Route.ORDER_GRATIS_OFFER, "https://api.publisher.example/bertil/gratis");
+		routes.Add(Route.GET_OFFERS,	   string.Format(serviceAddress, "api")+"bertil/offers/"+gameId+"_stage");
+		routes.Add(Route.ORDER_GRATIS_OFFER, string.Format(serviceAddress, "api")+"bertil/gratis");
 		
-		routes.Add(Route.NEWS_FEED,	    "https://services.publisher.example/head/feeds/"+gameId+"/feed.json");
-		routes.Add(Route.EPUB_FILE,	    "https://files.publisher.example/epub/");
-		routes.Add(Route.TELEMETRY,	    "https://telemetry.publisher.example/v2/"+gameId);
+		routes.Add(Route.NEWS_FEED,	    string.Format(serviceAddress, "services")+"head/feeds/"+gameId+"/feed.json");
+		routes.Add(Route.EPUB_FILE,	    string.Format(serviceAddress, "files")+"epub/");
+		routes.Add(Route.TELEMETRY,	    string.Format(serviceAddress, "telemetry")+"v2/"+gameId);
 
-		routes.Add(Route.RESET_PASSWORD,   "https://api.publisher.example/accounts/password-reset");
-		routes.Add(Route.GET_OWNED_PRODUCTS,   "https://api.publisher.example/inventory/products");
-		routes.Add(Route.STORAGE_WRITE,    "https://api.publisher.example/storage/u/ck2");
+		routes.Add(Route.RESET_PASSWORD,   string.Format(serviceAddress, "api")+"accounts/password-reset");
+		routes.Add(Route.GET_OWNED_PRODUCTS,   string.Format(serviceAddress, "api")+"inventory/products");
+		routes.Add(Route.STORAGE_WRITE,    string.Format(serviceAddress, "api")+"storage/u/ck2");
 	}
 	
 	// ### LOGIN ###

@@ -1,0 +1,5 @@
+public delegate void Callback();
+
+public delegate void JSONCallback(JSONObject response);
+
+public delegate void EpubCallback(UEPub.UEPubReader epubReader);

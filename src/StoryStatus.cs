@@ -1,0 +1,6 @@
+public enum StoryStatus
+{
+	AVAILABLE,
+	READING,
+	COMPLETED
+}

@@ -1,0 +1,6 @@
+public enum StoryType
+{
+	BIG,
+	SMALL,
+	EPUB
+}
