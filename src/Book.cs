@@ -1277,9 +1277,8 @@ public partial class Book : MonoBehaviour
         // Victory
         if (name.Trim().ToLower() == "victory")
         {
-            // The victory or game over link was already added to the history by OnEndChapter, so
-            // the last entry names the link itself.
-            Passage passage = story.GetPassagyByName(history.passageLinks[history.passageLinks.Count - 1].Name);
+            // The end link names no passage, so the passage reported is the one holding it.
+            Passage passage = story.Passages[index];
             Debug.Log("Victory!");
             SoundController.instance.Play("Combat/siege_won", false);
             viewController.ChangeView(viewController.viewEndScreen);
@@ -1296,7 +1295,7 @@ public partial class Book : MonoBehaviour
         // Game Over
         else if (name.Trim().ToLower() == "gameover")
         {
-            Passage passage = story.GetPassagyByName(history.passageLinks[history.passageLinks.Count - 1].Name);
+            Passage passage = story.Passages[index];
             Debug.Log("Game Over :(");
             SoundController.instance.Play("Combat/siege_lost", false);
             viewController.ChangeView(viewController.viewEndScreen);

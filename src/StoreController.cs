@@ -179,6 +179,7 @@ public class StoreController : MonoBehaviour
         }
 
         savedPurchases = data.savedPurchases;
+        hasRegistered = data.hasRegistered;
     }
 
     void SaveCompletedTransactions()

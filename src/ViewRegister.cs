@@ -83,16 +83,6 @@ public class ViewRegister : View {
 		emailInput.onValueChanged.AddListener(OnChangeEmail);
 		passwordInput.onValueChanged.AddListener(OnChangePassword);
 		confirmPasswordInput.onValueChanged.AddListener(OnChangeConfirmPassword);
-
-		languageDropdown.onValueChanged.AddListener(OnChangeLanguage);
-		countryDropdown.onValueChanged.AddListener(OnChangeCountry);
-		yearDropdown.onValueChanged.AddListener(OnChangeYear);
-		monthDropdown.onValueChanged.AddListener(OnChangeMonth);
-		dayDropdown.onValueChanged.AddListener(OnChangeDay);
-		
-
-		registerButton.onClick.AddListener(OnClickRegister);
-
 	}
 	
 	// Update is called once per frame
@@ -117,6 +107,16 @@ public class ViewRegister : View {
 		yearDropdown.value = 0;
 		monthDropdown.value = 0;
 		dayDropdown.value = 0;
+
+		// Added on every Enter and removed on Exit, so each visit has exactly one listener.
+		languageDropdown.onValueChanged.AddListener(OnChangeLanguage);
+		countryDropdown.onValueChanged.AddListener(OnChangeCountry);
+		yearDropdown.onValueChanged.AddListener(OnChangeYear);
+		monthDropdown.onValueChanged.AddListener(OnChangeMonth);
+		dayDropdown.onValueChanged.AddListener(OnChangeDay);
+
+		registerButton.onClick.AddListener(OnClickRegister);
+
 		SetActive(true);
 		StartCoroutine(WaitForAnimation(animationEnter, false));
 	}
@@ -165,9 +165,8 @@ public class ViewRegister : View {
 		var country = countryCodes[countryDropdown.value];
 		var language = languageCodes[languageDropdown.value];
 		var year = yearDropdown.options[yearDropdown.value].text; 
-		// The dropdown index is zero-based, so January gives 0 here. ValidateMonth accepts only 1
-		// to 12, so January is rejected.
-		var month = monthDropdown.value + 1 - 1;
+		// The dropdown index is zero-based, so the month is the index + 1.
+		var month = monthDropdown.value + 1;
 		var day = dayDropdown.options[dayDropdown.value].text;
 
 		// The checks stop at the first failure, so only one error message shows at a time.

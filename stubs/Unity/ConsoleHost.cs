@@ -3,6 +3,7 @@
 //   look | click NAME | type NAME TEXT | choose NAME INDEX | slide NAME VALUE | toggle NAME on|off
 //   drag NAME X1 Y1 X2 Y2 | key Escape | wait SECONDS | quit
 // NAME is an active, visible object's name (or, when no object has that name, a button's label).
+// A button's line lists the images it shows in braces, e.g. a store entry's {Cover, Lock}.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -71,7 +72,10 @@ namespace UnityEngine
                 if (go.transform.parent != null && shown.Contains(go.transform.parent.gameObject)) { shown.Add(go); continue; }
                 string line = null;
                 if (go.GetComponent<Button>() is Button button)
-                    line = "[" + go.name + "] " + Label(go) + (Hidden(go) ? " (hidden)" : !button.interactable ? " (disabled)" : "");
+                {
+                    string images = string.Join(", ", go.GetComponentsInChildren<Image>().Where(i => i.gameObject != go).Select(i => i.name));
+                    line = "[" + go.name + "] " + Label(go) + (images.Length > 0 ? " {" + images + "}" : "") + (Hidden(go) ? " (hidden)" : !button.interactable ? " (disabled)" : "");
+                }
                 else if (go.GetComponent<InputField>() is InputField input) line = go.name + " = \"" + input.text + "\"";
                 else if (go.GetComponent<Dropdown>() is Dropdown dropdown)
                     line = go.name + " <" + (dropdown.options.Count > 0 ? dropdown.options[dropdown.value].text : "") + ">";

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using AccountService;
 using UnityEngine;
@@ -22,6 +24,7 @@ namespace Game.Tests
         protected Scene()
         {
             Engine.ResetScene();
+            ConsoleHost.framesPerCommand = 60;
             UnityEngine.Random.InitState(7);
             Application.persistentDataPath = data;
         }
@@ -54,6 +57,69 @@ namespace Game.Tests
         {
             Engine.ResetScene();
             Start();
+        }
+
+        /// <summary>Creates an account on the service, as its register route does.</summary>
+        protected void CreateAccount(string email, string password)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                string body = "{\"email\":\"" + email + "\",\"password\":\"" + password + "\"}";
+                client.PostAsync("http://127.0.0.1:" + service.Port + "/api/accounts/", new StringContent(body)).Wait();
+            }
+        }
+
+        /// <summary>The telemetry events the service received with this name.</summary>
+        protected List<string> Events(string name)
+        {
+            lock (service.Telemetry) return service.Telemetry.Where(e => e.Contains("\"event\":\"" + name + "\"")).ToList();
+        }
+
+        protected static void Wait(float seconds) { ConsoleHost.Wait(seconds); }
+
+        protected void LogIn(string email, string password)
+        {
+            Do("click LoginButton");
+            Do("type Email " + email);
+            Do("type Password " + password);
+            Do("click LoginButton");
+        }
+
+        protected void OpenChapter1()
+        {
+            Start();
+            Do("click StartButton");
+            Do("click The Siege of Greywater");
+            Wait(2);
+        }
+
+        protected void TurnPage()
+        {
+            Do("drag MiddleSheet 1590 600 10 600");
+            Wait(2);
+        }
+
+        protected void Choose(string label)
+        {
+            Do("click ChoiceButton");
+            Do("click " + label);
+            Wait(2);
+        }
+
+        protected void Roll()
+        {
+            Do("click DiceButton");
+            Wait(9);
+        }
+
+        /// <summary>Chapter 1 from its first page to the dice test after riding out.</summary>
+        protected void ReadToTheDuel()
+        {
+            OpenChapter1();
+            TurnPage();
+            TurnPage();
+            Choose("Ride out to meet the champion");
+            TurnPage();
         }
 
         protected string Look() { return ConsoleHost.Look(); }
