@@ -59,7 +59,7 @@ namespace BestHTTP
                 }
                 else message.Headers.TryAddWithoutValidation(header.Key, header.Value);
             }
-            Task task = Web.client.SendAsync(message).ContinueWith(t =>
+            Task task = Web.Client(ConnectTimeout).SendAsync(message).ContinueWith(t =>
             {
                 HTTPResponse response = null;
                 if (!t.IsFaulted && !t.IsCanceled)

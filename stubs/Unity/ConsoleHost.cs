@@ -158,7 +158,8 @@ namespace UnityEngine
                 Engine.Frame();
             }
             foreach (IEndDragHandler h in go.GetComponents<IEndDragHandler>()) Engine.Guard(() => h.OnEndDrag(at(1)));
-            Settle();
+            // A released page sheet takes about two seconds to finish turning.
+            Wait(3 * framesPerCommand / 60f);
             return "ok";
         }
 

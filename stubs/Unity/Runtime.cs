@@ -331,10 +331,21 @@ namespace UnityEngine
 
     internal static class Web
     {
-        internal static readonly HttpClient client = new HttpClient(new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(2) })
+        private static readonly Dictionary<TimeSpan, HttpClient> clients = new Dictionary<TimeSpan, HttpClient>();
+
+        /// <summary>A client whose connections give up after connectTimeout; a whole request after ten seconds.</summary>
+        internal static HttpClient Client(TimeSpan connectTimeout)
         {
-            Timeout = TimeSpan.FromSeconds(10)
-        };
+            lock (clients)
+            {
+                if (!clients.TryGetValue(connectTimeout, out HttpClient client))
+                {
+                    client = new HttpClient(new SocketsHttpHandler { ConnectTimeout = connectTimeout }) { Timeout = TimeSpan.FromSeconds(10) };
+                    clients[connectTimeout] = client;
+                }
+                return client;
+            }
+        }
     }
 
     /// <summary>A real HTTP GET; yield it in a coroutine to wait until it is done.</summary>
@@ -346,7 +357,7 @@ namespace UnityEngine
 
         public WWW(string url)
         {
-            Task task = Web.client.GetAsync(url).ContinueWith(t =>
+            Task task = Web.Client(TimeSpan.FromSeconds(10)).GetAsync(url).ContinueWith(t =>
             {
                 if (t.IsFaulted || t.IsCanceled) error = t.Exception == null ? "timed out" : t.Exception.GetBaseException().Message;
                 else if (!t.Result.IsSuccessStatusCode) error = (int)t.Result.StatusCode + " " + t.Result.ReasonPhrase;
