@@ -35,8 +35,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object { return (T)Engine.Clone(original); }
 
-        public static Object Instantiate(Object original) { return Engine.Clone(original); }
-
         public static void Destroy(Object obj) { if (!(obj is null)) Engine.DestroyLater(obj); }
 
         public static void DontDestroyOnLoad(Object obj) { }
@@ -53,8 +51,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
         private readonly RectTransform rectTransform;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, true) { }
 
@@ -161,8 +157,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
 
-        public Component GetComponent(Type type) { return owner.GetComponent(type); }
-
         public T GetComponentInChildren<T>() { return owner.GetComponentInChildren<T>(); }
     }
 
@@ -203,10 +197,9 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) { Engine.StopCoroutine(this, routine); }
 
-        public void StopAllCoroutines() { Engine.StopCoroutines(this); }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [SerializeField] internal Vector3 localPos;
         [SerializeField] private Vector3 euler;
@@ -214,13 +207,7 @@ namespace UnityEngine
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
 
-        public Transform parent { get { return parentTransform; } set { SetParent(value, true); } }
-
-        public int childCount { get { return children.Count; } }
-
-        public Transform GetChild(int index) { return children[index]; }
-
-        public IEnumerator GetEnumerator() { return children.ToList().GetEnumerator(); }
+        public Transform parent { get { return parentTransform; } }
 
         public Vector3 position
         {
@@ -228,15 +215,11 @@ namespace UnityEngine
             set { localPos = parentTransform is null ? value : value - parentTransform.position; }
         }
 
-        public Vector3 localPosition { get { return localPos; } set { localPos = value; } }
-
         public Quaternion rotation { get { return Quaternion.Euler(euler.x, euler.y, euler.z); } set { euler = value.eulerAngles; } }
 
         public Vector3 localScale { get { return scale; } set { scale = value; } }
 
         public void Rotate(Vector3 eulers) { euler = euler + eulers; }
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -175,13 +175,11 @@ namespace UnityEngine
         public float volume = 1f;
         private bool playing;
 
-        /// <summary>The clip PlayOneShot played last.</summary>
-        public AudioClip lastOneShot;
-
         public bool isPlaying { get { return playing; } }
         public void Play() { playing = clip != null; }
         public void Stop() { playing = false; }
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) { lastOneShot = oneShot; }
+        // The clips are blank placeholders, so a one-shot ends as soon as it starts.
+        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) { }
     }
 
     public class Canvas : Behaviour { }
@@ -367,9 +365,7 @@ namespace UnityEngine
             Engine.TrackRequest(task);
         }
 
-        public bool isDone { get { return done; } }
         public int size { get { return bytes.Length; } }
-        public string text { get { return System.Text.Encoding.UTF8.GetString(bytes); } }
 
         public object Current { get { return null; } }
         public bool MoveNext() { return !done; }

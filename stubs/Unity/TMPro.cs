@@ -21,7 +21,6 @@ namespace TMPro
 
     public struct TMP_LineInfo
     {
-        public int firstCharacterIndex;
         public int firstVisibleCharacterIndex;
     }
 
@@ -88,7 +87,7 @@ namespace TMPro
             {
                 int visible = starts[i];
                 while (visible < value.Length && char.IsWhiteSpace(value[visible])) visible++;
-                info.lineInfo[i] = new TMP_LineInfo { firstCharacterIndex = starts[i], firstVisibleCharacterIndex = Math.Min(visible, Math.Max(0, value.Length - 1)) };
+                info.lineInfo[i] = new TMP_LineInfo { firstVisibleCharacterIndex = Math.Min(visible, Math.Max(0, value.Length - 1)) };
             }
             return info;
         }

@@ -201,7 +201,6 @@ namespace UnityEngine.UI
     public class LayoutElement : Behaviour
     {
         public float preferredHeight = -1;
-        public float preferredWidth = -1;
     }
 
     [Serializable]

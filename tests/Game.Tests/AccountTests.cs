@@ -143,12 +143,7 @@ namespace Game.Tests
             Start();
             Wait(5);
             Shows("[NewsButton] The Road North is open");
-            StringWriter screen = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(screen);
-            try { Do("click NewsButton"); }
-            finally { Console.SetOut(console); }
-            Assert.Contains("open URL http://127.0.0.1:" + service.Port + "/news/road-north", screen.ToString());
+            Assert.Contains("open URL http://127.0.0.1:" + service.Port + "/news/road-north", Printed("click NewsButton"));
             Wait(4);
             Shows("[NewsButton] A new tale: The Ferryman");
             Do("click NewsToggle");

@@ -130,6 +130,17 @@ namespace Game.Tests
             Assert.True(result == "ok", command + ": " + result);
         }
 
+        /// <summary>Runs the command and returns what it printed on the screen (such as opened links).</summary>
+        protected string Printed(string command)
+        {
+            StringWriter screen = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(screen);
+            try { Do(command); }
+            finally { Console.SetOut(console); }
+            return screen.ToString();
+        }
+
         protected void Shows(string text) { Assert.Contains(text, Look()); }
 
         protected void DoesNotShow(string text) { Assert.DoesNotContain(text, Look()); }

@@ -76,16 +76,8 @@ namespace Game.Tests
             Assert.Equal(0.2f, SoundController.instance.music.volume, 3);
             Assert.Equal(1, QualitySettings.GetQualityLevel());
 
-            StringWriter screen = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(screen);
-            try
-            {
-                foreach (string link in new[] { "Support", "Facebook", "Twitter", "Forum", "Google" })
-                    Do("click " + link + "Button");
-            }
-            finally { Console.SetOut(console); }
-            Assert.Equal(5, screen.ToString().Split("open URL http").Length - 1);
+            foreach (string link in new[] { "Support", "Facebook", "Twitter", "Forum", "Google" })
+                Assert.StartsWith("open URL http", Printed("click " + link + "Button"));
 
             Do("click BackButton");
             Shows("The rain had not stopped");
