@@ -52,6 +52,13 @@ namespace UnityEngine
 
         internal static void Register(GameObject go) { objects.Add(go); }
 
+        /// <summary>Removes item itself: the engine's equality makes all destroyed objects equal.</summary>
+        internal static void RemoveSame<T>(List<T> list, T item) where T : class
+        {
+            int index = list.FindIndex(x => ReferenceEquals(x, item));
+            if (index >= 0) list.RemoveAt(index);
+        }
+
         internal static IEnumerable<GameObject> AllObjects() { return objects.Where(o => !o.destroyed).ToList(); }
 
         public static IEnumerable<GameObject> Roots() { return AllObjects().Where(o => o.transform.parent is null); }
@@ -131,7 +138,7 @@ namespace UnityEngine
 
         internal static void QueueStart(Behaviour b)
         {
-            if (b is MonoBehaviour mb && !mb.started && !pendingStart.Contains(b)) pendingStart.Add(b);
+            if (b is MonoBehaviour mb && !mb.started && !pendingStart.Exists(p => ReferenceEquals(p, b))) pendingStart.Add(b);
         }
 
         internal static void ChangeActivation(GameObject go, bool nowActive)
@@ -160,7 +167,7 @@ namespace UnityEngine
 
         internal static void DestroyLater(Object obj)
         {
-            if (!pendingDestroy.Contains(obj)) pendingDestroy.Add(obj);
+            if (!pendingDestroy.Exists(p => ReferenceEquals(p, obj))) pendingDestroy.Add(obj);
         }
 
         private static void DestroyNow(Object obj)
@@ -171,7 +178,7 @@ namespace UnityEngine
                 if (go.activeInHierarchy) ChangeActivation(go, false);
                 MarkDestroyed(go);
                 Transform parent = go.transform.parent;
-                if (!(parent is null)) parent.children.Remove(go.transform);
+                if (!(parent is null)) RemoveSame(parent.children, go.transform);
                 go.transform.parentTransform = null;
             }
             else if (obj is Component c && !(c is Transform))
@@ -179,7 +186,7 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb) StopCoroutines(mb);
                 if (c.awoken && c is Behaviour b && b.enabled && c.gameObject.activeInHierarchy) Send(c, "OnDisable");
                 c.destroyed = true;
-                c.gameObject.components.Remove(c);
+                RemoveSame(c.gameObject.components, c);
             }
             else obj.destroyed = true;
         }
@@ -193,7 +200,7 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb) StopCoroutines(mb);
             }
             foreach (Transform child in go.transform.children.ToList()) MarkDestroyed(child.gameObject);
-            objects.Remove(go);
+            RemoveSame(objects, go);
         }
 
         // ### Frames ###
@@ -262,7 +269,7 @@ namespace UnityEngine
 
         internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            foreach (Coroutine co in coroutines) if (co.owner == owner && co.root == routine) co.done = true;
+            foreach (Coroutine co in coroutines) if (ReferenceEquals(co.owner, owner) && co.root == routine) co.done = true;
         }
 
         internal static void StopCoroutines(MonoBehaviour owner)

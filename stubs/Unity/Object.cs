@@ -225,7 +225,7 @@ namespace UnityEngine
         {
             Vector3 world = position;
             bool was = owner.activeInHierarchy;
-            if (!(parentTransform is null)) parentTransform.children.Remove(this);
+            if (!(parentTransform is null)) Engine.RemoveSame(parentTransform.children, this);
             parentTransform = newParent;
             if (!(newParent is null)) newParent.children.Add(this);
             if (worldPositionStays) position = world;
