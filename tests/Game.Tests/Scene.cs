@@ -55,7 +55,6 @@ namespace Game.Tests
         /// <summary>Ends the program and starts it again on the same data folder.</summary>
         protected void Restart()
         {
-            Engine.ResetScene();
             Start();
         }
 
