@@ -194,11 +194,7 @@ namespace UnityEngine
         private static void MarkDestroyed(GameObject go)
         {
             go.destroyed = true;
-            foreach (Component c in go.components)
-            {
-                c.destroyed = true;
-                if (c is MonoBehaviour mb) StopCoroutines(mb);
-            }
+            foreach (Component c in go.components) c.destroyed = true;
             foreach (Transform child in go.transform.children.ToList()) MarkDestroyed(child.gameObject);
             RemoveSame(objects, go);
         }
@@ -211,8 +207,8 @@ namespace UnityEngine
             frameCount++;
             Time.time += Time.deltaTime;
             Task[] waiting;
-            lock (inFlight) { waiting = inFlight.ToArray(); inFlight.RemoveAll(t => t.IsCompleted); }
-            if (waiting.Length > 0) Task.WaitAll(waiting.Where(t => !t.IsCompleted).ToArray(), TimeSpan.FromSeconds(15));
+            lock (inFlight) waiting = inFlight.Where(t => !t.IsCompleted).ToArray();
+            if (waiting.Length > 0) Task.WaitAll(waiting, TimeSpan.FromSeconds(15));
             lock (inFlight) inFlight.RemoveAll(t => t.IsCompleted);
             while (mainThread.TryDequeue(out Action action)) Guard(action);
 
