@@ -954,7 +954,6 @@ public partial class Book : MonoBehaviour
     {
         gameoverButton.Hide();
         victoryButton.Hide();
-        history.passageLinks.Add(endChapterLink);
         GotoPassageLink(endChapterLink);
     }
 
@@ -1086,8 +1085,8 @@ public partial class Book : MonoBehaviour
         // or before it so no word is split. Example: 10 lines with 3 over the limit start the cut
         // at line 7's first visible character.
         int index = tmi.lineInfo[lineCount - truncatedLines].firstVisibleCharacterIndex;
-        int lastSentenceIndex = tmp.text.LastIndexOf(" ", index + 1);
-        int lastParagraphIndex = tmp.text.LastIndexOf("\n", index + 1);
+        int lastSentenceIndex = tmp.text.LastIndexOf(" ", index);
+        int lastParagraphIndex = tmp.text.LastIndexOf("\n", index);
         int truncateIndex = Mathf.Max(lastParagraphIndex, lastSentenceIndex);
         tmp.text = tmp.text.Substring(0, truncateIndex + 1);
         tmp.maxVisibleLines = lineCount - truncatedLines;

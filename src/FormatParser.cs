@@ -163,11 +163,11 @@ public class FormatParser
 
             if (Single.TryParse(data.ToString(), out number))
             {
-                return text.Replace(varTag, Math.Floor(number).ToString());
+                return text.Remove(startIndex, varTag.Length).Insert(startIndex, Math.Floor(number).ToString());
             }
             else
             {
-                return text.Replace(varTag, data.ToString());
+                return text.Remove(startIndex, varTag.Length).Insert(startIndex, data.ToString());
             }
         }
 

@@ -149,6 +149,8 @@ public static class GameStart
 		BuildBook(passage.gameObject, canvas);
 		GameObject passageMenu = Node("PassageMenu", passage.gameObject);
 		PassageMenuController menuController = passageMenu.AddComponent<PassageMenuController>();
+		// The menu's animation starts in its closed state.
+		passageMenu.GetComponent<Animator>().SetTrigger("hide");
 		MakeButton(passage.gameObject, "MenuButton", "Menu", menuController.Toggle);
 		MakeButton(passageMenu, "SkillsButton", "Skills", () => viewController.ChangeView(viewController.viewSkills));
 		MakeButton(passageMenu, "CharacterButton", "Character", () => viewController.ChangeView(viewController.viewCharacter));
@@ -281,7 +283,7 @@ public static class GameStart
 	static void BuildBook(GameObject passage, GameObject canvas)
 	{
 		GameObject bookObject = Node("Book", passage, 800, 1100);
-		bookObject.AddComponent<AudioSource>();
+		bookObject.AddComponent<AudioSource>().clip = Resources.Load<AudioClip>(ResourceController.PATH_BASIC_SOUNDS + "effects/pageturn");
 		Book book = bookObject.AddComponent<Book>();
 		book.book = bookObject;
 		book.contentOver = Node("PageOver", bookObject, 800, 1100);

@@ -3,7 +3,8 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
-/// The one dialog panel; each button closes the panel before running its callback.
+/// The one dialog panel; each button closes the panel before running its callback. Closing it any
+/// other way (Escape, Back) runs the close callback too.
 /// </summary>
 public class ModalController : MonoBehaviour
 {
@@ -15,6 +16,8 @@ public class ModalController : MonoBehaviour
 	public Button closeButton;
 	public Button confirmButton;
 	public Text confirmLabel;
+
+	private UnityAction pendingClose;
 
 	void Awake()
 	{
@@ -35,10 +38,11 @@ public class ModalController : MonoBehaviour
 		this.message.text = text;
 		this.confirmLabel.text = confirmLabel;
 
+		pendingClose = onClose;
 		closeButton.onClick.RemoveAllListeners();
-		closeButton.onClick.AddListener(() => { ClosePanel(); onClose(); });
+		closeButton.onClick.AddListener(ClosePanel);
 		confirmButton.onClick.RemoveAllListeners();
-		confirmButton.onClick.AddListener(() => { ClosePanel(); onConfirm(); });
+		confirmButton.onClick.AddListener(() => { pendingClose = null; ClosePanel(); onConfirm(); });
 
 		panel.SetActive(true);
 	}
@@ -51,5 +55,8 @@ public class ModalController : MonoBehaviour
 	public void ClosePanel()
 	{
 		panel.SetActive(false);
+		UnityAction onClose = pendingClose;
+		pendingClose = null;
+		if (onClose != null) onClose();
 	}
 }

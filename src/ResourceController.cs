@@ -193,7 +193,7 @@ public class ResourceController : MonoBehaviour
     
     public UEPubReader WriteEpub(String file, byte[] bytes, int size)
     {
-        FileStream fileStream = new FileStream(Application.persistentDataPath + "/Epub" + file, FileMode.OpenOrCreate);
+        FileStream fileStream = new FileStream(Application.persistentDataPath + "/Epub" + file, FileMode.Create);
         fileStream.Write(bytes, 0, size);
         fileStream.Close();
         fileStream.Dispose();

@@ -81,7 +81,7 @@ public class StoryController : MonoBehaviour {
         SoundController.instance.Play("Melodic/playgame");
 
         viewController.ChangeView(viewController.viewPassage);
-        Book.instance.ReadStory(story, variables, history, GetStoryNodeIndex());
+        Book.instance.ReadStory(story, variables, history, GetStoryNodeIndex(), true);
         viewMenuStart.ShowContinue(true);
 
         gameController.SaveCheckPoint(story, history, variables, StoryStatus.READING);

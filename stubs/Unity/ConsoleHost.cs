@@ -2,7 +2,8 @@
 // between them and prints what a player would see. Tests drive the same calls.
 //   look | click NAME | type NAME TEXT | choose NAME INDEX | slide NAME VALUE | toggle NAME on|off
 //   drag NAME X1 Y1 X2 Y2 | key Escape | wait SECONDS | quit
-// NAME is an active, visible object's name (or, when no object has that name, a button's label).
+// NAME is an active, visible object's name (or, when no object has that name, a button's label);
+// NAME#2 picks the second of several, in the order look lists them.
 // A button's line lists the images it shows in braces, e.g. a store entry's {Cover, Lock}.
 using System;
 using System.Collections.Generic;
@@ -50,16 +51,20 @@ namespace UnityEngine
         {
             foreach (Component c in go.GetComponentsInChildren<Component>())
             {
-                if (c is Text t && t.text.Length > 0) return t.text;
-                if (c is TMP_Text tmp && tmp.text.Length > 0) return tmp.text;
+                if (c is Text t && !string.IsNullOrEmpty(t.text)) return t.text;
+                if (c is TMP_Text tmp && !string.IsNullOrEmpty(tmp.text)) return tmp.text;
             }
             return string.Empty;
         }
 
+        /// <summary>A button its own Animator hides, or one inside a panel whose Animator was last triggered "hide".</summary>
         private static bool Hidden(GameObject go)
         {
             Animator animator = go.GetComponent<Animator>();
-            return animator != null && go.GetComponent<Button>() != null && !animator.GetBool("show");
+            if (animator != null && go.GetComponent<Button>() != null && !animator.GetBool("show")) return true;
+            for (Transform t = go.transform; t != null; t = t.parent)
+                if (t.GetComponent<Animator>() is Animator panel && panel.lastTrigger == "hide") return true;
+            return false;
         }
 
         /// <summary>What the screen shows: texts, input values, dropdown choices, slider values and buttons.</summary>
@@ -81,8 +86,8 @@ namespace UnityEngine
                     line = go.name + " <" + (dropdown.options.Count > 0 ? dropdown.options[dropdown.value].text : "") + ">";
                 else if (go.GetComponent<Slider>() is Slider slider) line = go.name + " = " + slider.value.ToString("0.##", CultureInfo.InvariantCulture);
                 else if (go.GetComponent<Toggle>() is Toggle toggle) line = go.name + " [" + (toggle.isOn ? "on" : "off") + "]";
-                else if (go.GetComponent<Text>() is Text text && text.text.Length > 0) line = go.name + ": " + text.text;
-                else if (go.GetComponent<TMP_Text>() is TMP_Text tmp && tmp.text.Length > 0) line = go.name + ": " + tmp.text;
+                else if (go.GetComponent<Text>() is Text text && !string.IsNullOrEmpty(text.text)) line = go.name + ": " + text.text;
+                else if (go.GetComponent<TMP_Text>() is TMP_Text tmp && !string.IsNullOrEmpty(tmp.text)) line = go.name + ": " + tmp.text;
                 if (line == null) continue;
                 if (go.GetComponent<Selectable>() != null) shown.Add(go);
                 screen.AppendLine(line.Replace("\n", "\n    "));
@@ -92,11 +97,15 @@ namespace UnityEngine
 
         private static T Find<T>(string name, out string problem) where T : class
         {
+            int hash = name.LastIndexOf('#');
+            if (!(hash > 0 && int.TryParse(name.Substring(hash + 1), out int pick) && pick > 0)) pick = 0;
+            else name = name.Substring(0, hash);
             List<GameObject> visible = Visible();
             List<GameObject> named = visible.Where(go => go.name == name && go.GetComponent<T>() != null).ToList();
             if (named.Count == 0) named = visible.Where(go => go.GetComponent<T>() != null && go.GetComponent<Button>() != null && Label(go) == name).ToList();
-            problem = named.Count == 0 ? "no active object named " + name : named.Count > 1 ? named.Count + " active objects named " + name : null;
-            return problem == null ? named[0].GetComponent<T>() : null;
+            problem = named.Count == 0 ? "no active object named " + name
+                : named.Count < pick || (pick == 0 && named.Count > 1) ? named.Count + " active objects named " + name : null;
+            return problem == null ? named[Math.Max(pick, 1) - 1].GetComponent<T>() : null;
         }
 
         private static string Act(Action action)

@@ -62,6 +62,10 @@ namespace Game.Tests
             Start();
             LogIn("ann@example.org", "secret1");
             Shows("DialogTitle: Offline");
+            Do("key Escape");
+            Shows("[LoginButton] Log in" + Environment.NewLine);
+            Do("type Password secret2");
+            Do("click LoginButton");
             Do("click ConfirmButton");
             Shows("[StartButton] Start");
             Assert.False(Pops.instance.IsLoggedIn());
@@ -188,7 +192,7 @@ namespace Game.Tests
         {
             string epubs = Path.Combine(data, "served");
             Directory.CreateDirectory(epubs);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources/Epubs/lanternkeeper.bytes"), Path.Combine(epubs, "lanternkeeper.epub"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Resources/Epubs/blackadderbook1.bytes"), Path.Combine(epubs, "blackadderbook1.epub"));
             StartService(epubs);
             CreateAccount("ann@example.org", "secret1");
             Start();
@@ -208,7 +212,7 @@ namespace Game.Tests
 
             string title = null;
             bool failed = false;
-            Pops.instance.StartCoroutine(Pops.instance.LoadEpub("lanternkeeper.epub", reader => title = reader.metadata.title, () => failed = true));
+            Pops.instance.StartCoroutine(Pops.instance.LoadEpub("blackadderbook1.epub", reader => title = reader.metadata.title, () => failed = true));
             Pops.instance.StartCoroutine(Pops.instance.LoadEpub("missing.epub", reader => { }, () => failed = true));
             Wait(1);
             Assert.Equal("The Lantern Keeper", title);

@@ -63,6 +63,7 @@ namespace Game.Tests
             Assert.Equal("chapter2", game.GetLastBigCheckPoint().story.Name);
             Assert.Equal("chapter1", game.GetLastCheckPoint().story.Name);
 
+            Do("click MenuButton");
             Do("click SelectionButton");
             Do("click The Road North");
             Do("click CloseButton");
@@ -87,6 +88,7 @@ namespace Game.Tests
             CreateAccount("ann@example.org", "secret1");
             OpenChapter1();
             Assert.True(File.Exists(data + "/game_1234_80.dat"));
+            Do("click MenuButton");
             Do("click SelectionButton");
             Do("click The Road North");
             Do("click ConfirmButton");
@@ -113,6 +115,9 @@ namespace Game.Tests
             Assert.True(StoreController.instance.OwnsEpub("blackadderbook1"));
             Assert.False(StoreController.instance.OwnsEpub("blackadderbook2"));
             Assert.Single(Events("got_ebook_from_pops"));
+            Do("click StoreButton");
+            Shows("[StoryItem (Clone)] The Lantern Keeper {Cover}");
+            Do("click BackButton");
 
             Do("click StartButton");
             Do("click The Road North");

@@ -16,10 +16,12 @@ namespace Game.Tests
             TurnPage();
             string page = Look();
 
+            Do("click MenuButton");
             Do("click SelectionButton");
             Do("click The Siege of Greywater");
             Assert.Equal(page, Look());
 
+            Do("click MenuButton");
             Do("click SelectionButton");
             Do("click The Road North");
             Shows("DialogMessage: Login to your Paradox account (optional)");
@@ -48,6 +50,7 @@ namespace Game.Tests
             Assert.DoesNotContain("<!--", first);
 
             TurnPage();
+            Assert.True(Book.instance.GetComponent<AudioSource>().isPlaying);
             string second = Look();
             Assert.Equal(2, GameController.instance.GetCheckPoint("chapter1").history.currentPage);
             Assert.Contains("10 pieces of silver", second);
@@ -105,21 +108,27 @@ namespace Game.Tests
             Do("click PassageRelation (Clone)");
             Shows("RelationName: Merlin");
             Shows("Strength: You have <#4422CC>10</color> bowmen and <#4422CC>25</color> spearmen with <#4422CC>Good</color> morale");
-            Do("click StatusToggle");
+            Do("click StatusToggle#1");
+            Do("click StatusToggle#2");
             Shows("StatusText: Merlin trusts your word");
+            Shows("StatusText: Vivian keeps her distance");
             Do("click BackButton");
             Do("click PassageDamage (Clone)");
             Shows("EntryText: Heard the herald at the gate");
             Do("click BackButton");
 
+            Shows("[SkillsButton] Skills (hidden)");
+            Do("click MenuButton");
             Do("click SkillsButton");
             Shows("SkillName: 5 - Strength");
             Do("click BackButton");
+            Do("click MenuButton");
             Do("click CharacterButton");
             Shows("Weapon: sword");
             Do("click Valour");
             Shows("TraitDescription: Courage before the enemy");
             Do("click BackButton");
+            Do("click MenuButton");
             Do("click InventoryButton");
             Shows("InventoryItem (Clone): $gold: 10");
         }
@@ -132,6 +141,7 @@ namespace Game.Tests
             Roll();
             Choose("Charge the siege camp");
             TurnPage();
+            Shows("the bells ring 7 times at noon and 5 times at dusk.");
             Do("click VictoryButton");
             Shows("EndTitle: Chapter 1 complete!");
             Shows("[NextChapterButton] Next chapter");
@@ -155,6 +165,12 @@ namespace Game.Tests
             TurnPage();
             Do("click GameOverButton");
             Shows("EndTitle: Game Over");
+            Do("click BackButton");
+            Do("click The Siege of Greywater");
+            Wait(2);
+            Do("drag BackSheet 10 600 1590 600");
+            TurnPage();
+            Do("click GameOverButton");
             Do("click RestartButton");
             Shows("DialogTitle: Warning!");
             Do("click ConfirmButton");

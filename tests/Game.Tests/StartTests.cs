@@ -38,6 +38,7 @@ namespace Game.Tests
 
             Do("click StartButton");
             Do("click The Siege of Greywater");
+            Do("click MenuButton");
             Do("click SkillsButton");
             Shows("SkillName: 5 - Strength");
             Do("click BackButton");
@@ -64,6 +65,7 @@ namespace Game.Tests
         public void OptionsTakeEffectAndAreKept()
         {
             OpenChapter1();
+            Do("click MenuButton");
             Do("click PassageOptionsButton");
             Do("slide FontSize 0.2");
             Do("choose FontFamily 1");

@@ -21,6 +21,14 @@ namespace Game.Tests
             Do("click VictoryButton");
             Shows("EndTitle: Chapter 1 complete!");
             Assert.Equal(StoryStatus.COMPLETED, GameController.instance.GetCheckPoint("ferryman").status);
+
+            Do("click BackButton");
+            Do("click The Ferryman");
+            Wait(2);
+            Shows("[ChoiceButton] Make a choice" + Environment.NewLine);
+            Do("click MenuButton");
+            Do("click CharacterButton");
+            Shows("[BackButton] Back");
         }
 
         [Fact]
@@ -32,9 +40,9 @@ namespace Game.Tests
             Do("click The Lantern Keeper");
             Do("click RestoreButton");
             Shows("[StoryItem (Clone)] The Lantern Keeper {Cover, Lock}");
-            Assert.False(StoreController.instance.OwnsEpub("lanternkeeper"));
+            Assert.False(StoreController.instance.OwnsEpub("blackadderbook1"));
 
-            GoogleIABManager.CompletePurchaseForTest("lanternkeeper");
+            GoogleIABManager.CompletePurchaseForTest("blackadderbook1");
             Wait(1);
             Shows("[StoryItem (Clone)] The Lantern Keeper {Cover}");
             Do("click The Lantern Keeper");
@@ -46,6 +54,16 @@ namespace Game.Tests
             Shows("two cups.");
             Do("click VictoryButton");
             Shows("EndTitle: Chapter 0 complete!");
+        }
+
+        [Fact]
+        public void AnOlderLongerEbookFileIsWrittenAfresh()
+        {
+            Directory.CreateDirectory(data);
+            File.WriteAllBytes(Path.Combine(data, "Epubblackadderbook1.epub"), new byte[200000]);
+            Start();
+            Do("click StoreButton");
+            Shows("[StoryItem (Clone)] The Lantern Keeper {Cover, Lock}");
         }
 
         [Fact]

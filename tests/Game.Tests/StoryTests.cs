@@ -37,6 +37,20 @@ namespace Game.Tests
             Assert.Equal(1, story.GetTotalNrOfVictories());
         }
 
+        [Fact]
+        public void PageCutKeepsAOneLetterWordWithItsLine()
+        {
+            Start();
+            string lines = string.Concat(Enumerable.Range(1, 60).Select(n => "A crow guards gate " + n + ".\n"));
+            Story story = new Story();
+            story.ParseTwine(SimpleXmlImporter.Import("<tw-storydata name=\"crows\" startnode=\"2\" hidden><tw-passagedata pid=\"1\" name=\"StoryData\" tags=\"\">$title Crows</tw-passagedata>" +
+                "<tw-passagedata pid=\"2\" name=\"Start\" tags=\"\">" + lines + "[[End->victory]]</tw-passagedata></tw-storydata>").GetHashtable("tw-storydata"), StoryType.SMALL);
+            StoryController.instance.BeginStory(story);
+            Wait(2);
+            TurnPage();
+            Shows("Text: A crow guards gate 19.");
+        }
+
         static string Chapter(string body)
         {
             return "<?xml version=\"1.0\"?><html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>t</title><style>p {}</style></head><body>" + body + "</body></html>";
