@@ -97,9 +97,10 @@ namespace UnityEngine
 
         private static T Find<T>(string name, out string problem) where T : class
         {
+            // pick is 0 unless the name ends in "#N" with N at least 1.
             int hash = name.LastIndexOf('#');
-            if (!(hash > 0 && int.TryParse(name.Substring(hash + 1), out int pick) && pick > 0)) pick = 0;
-            else name = name.Substring(0, hash);
+            if (hash > 0 && int.TryParse(name.Substring(hash + 1), out int pick) && pick > 0) name = name.Substring(0, hash);
+            else pick = 0;
             List<GameObject> visible = Visible();
             List<GameObject> named = visible.Where(go => go.name == name && go.GetComponent<T>() != null).ToList();
             if (named.Count == 0) named = visible.Where(go => go.GetComponent<T>() != null && go.GetComponent<Button>() != null && Label(go) == name).ToList();
