@@ -56,6 +56,10 @@ public class AppStart : MonoBehaviour
                 new JSONCallback((JSONObject response) => { this.OnFailAutoLogin(); })
             );
         }
+        else
+        {
+            GameController.instance.InitAfterLogin();
+        }
     }
 
     void Update()

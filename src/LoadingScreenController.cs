@@ -40,6 +40,7 @@ public class LoadingScreenController : MonoBehaviour
 
 	public void Show(String title = "Loading..."){
 		if (spinRoutine == null) spinRoutine = StartCoroutine(Spin());
+		if (fadeRoutine != null) { StopCoroutine(fadeRoutine); fadeRoutine = null; }
 		loadingScreen.SetActive(true);
 		canvasGroup.alpha = 1;
 		this.titleText.text = title;

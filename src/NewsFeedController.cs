@@ -16,6 +16,7 @@ public class NewsFeedController : MonoBehaviour {
     private JSONObject entries;
 
     private bool pulledDown = false;
+    private Coroutine updateRoutine;
 
 	// Use this for initialization
 	void Start () {
@@ -35,7 +36,7 @@ public class NewsFeedController : MonoBehaviour {
 
     IEnumerator UpdateNewsFeed() {
 		while(true){
-            if (entries != null){
+            if (entries != null && entries.list.Count > 0){
                 feedText.text = entries.list[currentIndex].GetField("title").str;
                 currentUrlField = entries.list[currentIndex].GetField("url");
                 currentIndex ++;
@@ -67,13 +68,13 @@ public class NewsFeedController : MonoBehaviour {
 
     void OnEnable () {
         PollNewsFeed();
-        StartCoroutine(UpdateNewsFeed());
+        updateRoutine = StartCoroutine(UpdateNewsFeed());
         toggleButton.onClick.AddListener(OnClickToggle);
         newsButton.onClick.AddListener(OnClickNews);
     }
 
     void OnDisable () {
-        StopCoroutine(UpdateNewsFeed());
+        StopCoroutine(updateRoutine);
         toggleButton.onClick.RemoveListener(OnClickToggle);
         newsButton.onClick.RemoveListener(OnClickNews);
     }

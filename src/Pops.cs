@@ -57,9 +57,10 @@ public class Pops : MonoBehaviour
 			instance = this;
 		} 
 		else if (instance != this) {
-			// Destroy(this) removes only this component, not its GameObject; the lines below still
-			// run for this duplicate.
+			// Destroy(this) removes only this component, not its GameObject; the duplicate returns
+			// here so it leaves the shared routes alone.
 			Destroy(this);
+			return;
 		}
 		
 		// Routes are built for production here; calling BuildRoutes(true) later swaps the sandbox
@@ -135,9 +136,7 @@ public class Pops : MonoBehaviour
 		
 				SaveSession();
 				
-				// No null check: a login with no success callback throws here after the session is
-				// saved.
-				successCallback(response);
+				if (successCallback != null) successCallback(response);
 			}),
 			failCallback
 		);
@@ -172,8 +171,7 @@ public class Pops : MonoBehaviour
 		} else {
 			JSONObject response = new JSONObject();
 			response.AddField("result", "Failed: No session stored.");
-			// Called without a null check, so a missing fail callback throws in this branch.
-			failCallback(response);
+			if (failCallback != null) failCallback(response);
 		}
 	}
 	
@@ -246,8 +244,8 @@ public class Pops : MonoBehaviour
 
 		if(www.error != null){
 			Debug.Log(www.error);
-			// Invoked without a null check, so both callbacks must be supplied.
-			failCallback();
+			www.Dispose();
+			if (failCallback != null) failCallback();
 			yield break;
 		}
 
@@ -257,7 +255,7 @@ public class Pops : MonoBehaviour
 		www.Dispose();
 		www = null;
 		
-		successCallback(epubReader);		
+		if (successCallback != null) successCallback(epubReader);
 	}
 
 	// ### LOAD NEWS FEED ###
@@ -298,8 +296,8 @@ public class Pops : MonoBehaviour
 		
 		JSONObject telemetryValues = new JSONObject();
 		
-		// Local time formatted with a literal Z suffix; no UTC conversion happens.
-		telemetryValues.AddField("timestamp", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+		// UTC time, formatted with a literal Z suffix.
+		telemetryValues.AddField("timestamp", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
 		telemetryValues.AddField("event", eventName);
 		telemetryValues.AddField("key_values", paramValues);
 
@@ -370,15 +368,13 @@ public class Pops : MonoBehaviour
 	}
 	
 	void SaveSession() {
-		// The file is created before the null check, so a null session leaves an empty session
-		// file behind.
-		FileStream file = File.Create (Application.persistentDataPath + sessionPath);
-		
 		SessionData sessionData = new SessionData();
 		
 		if(session == null) {
 			throw new Exception("Can't save null session.");
 		}
+
+		FileStream file = File.Create (Application.persistentDataPath + sessionPath);
 
 		session.GetField(out sessionData.userid, "userid", string.Empty);
 		session.GetField(out sessionData.token, "token", string.Empty);
@@ -399,13 +395,11 @@ public class Pops : MonoBehaviour
 	}
 
 	public void SaveOwnership() {
-		// Created before the null check, so the ownership file exists even when the exception is
-		// thrown.
-		FileStream file = File.Create (Application.persistentDataPath + ownershipPath);
-
 		if(session == null) {
 			throw new Exception("Can't ownership without session.");
 		}
+
+		FileStream file = File.Create (Application.persistentDataPath + ownershipPath);
 
 		string userid = string.Empty;
 		session.GetField(out userid, "userid", string.Empty);
@@ -520,7 +514,7 @@ public class Pops : MonoBehaviour
 	private void HandleNotLoggedIn(JSONCallback callback) {
 		JSONObject errorMessage = new JSONObject();
 		errorMessage.AddField("result", "offline");
-		callback(errorMessage);
+		if (callback != null) callback(errorMessage);
 	}
 	
 	void OnApplicationFocus( bool focusStatus ) {

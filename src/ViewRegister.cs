@@ -211,7 +211,12 @@ public class ViewRegister : View {
 			return;
 		}
 
-		// This can throw when the day does not exist in that month, for example 31 with month 2.
+		// A day the month does not have, for example 31 with month 2, is no birth date.
+		if (Convert.ToInt32(day) > DateTime.DaysInMonth(Convert.ToInt32(year), month)){
+			errorMessage.text += "Birth date is invalid.";
+			return;
+		}
+
 		var birthDate = new DateTime(Convert.ToInt32(year), month, Convert.ToInt32(day));
 
 		if(!ValidateBirthDate(birthDate)){

@@ -27,6 +27,13 @@ namespace Game.Tests
             Restart();
             Assert.Single(Events("start_auto_login_fail"));
             Shows("[StartButton] Start");
+
+            Engine.ResetScene();
+            GameStart.Build("http://127.0.0.1:" + service.Port + "/{0}/");
+            UnityEngine.Object.FindObjectsOfType<AppStart>()[0].autoLogin = false;
+            Wait(1);
+            Shows("[StartButton] Start");
+            Assert.False(Pops.instance.IsLoggedIn());
         }
 
         [Fact]
@@ -40,6 +47,8 @@ namespace Game.Tests
             Assert.False(Pops.instance.IsLoggedIn());
 
             Do("toggle SandboxToggle on");
+            Assert.Contains("/api/sandbox/accounts/sessions/", Pops.routes[Route.LOGIN]);
+            new GameObject("Pops").AddComponent<Pops>();
             Assert.Contains("/api/sandbox/accounts/sessions/", Pops.routes[Route.LOGIN]);
             Do("toggle SandboxToggle off");
 
@@ -89,6 +98,9 @@ namespace Game.Tests
                 { "choose Country 4", "Please select a language." },
                 { "choose Language 1", "Please select year." },
                 { "choose Year " + (DateTime.Today.Year - 1901), "Birth date is invalid." },
+                { "choose Year 90", "" },
+                { "choose Month 3", "" },
+                { "choose Day 30", "Birth date is invalid." },
             };
             for (int i = 0; i < steps.GetLength(0); i++)
             {
@@ -154,6 +166,15 @@ namespace Game.Tests
             Assert.Equal("down", NewsFeed().lastTrigger);
             Do("click NewsToggle");
             Assert.Equal("up", NewsFeed().lastTrigger);
+
+            // Disabled and enabled again, the feed rotates once every five seconds.
+            NewsFeedController feed = NewsFeed().GetComponent<NewsFeedController>();
+            feed.enabled = false;
+            feed.enabled = true;
+            Wait(0.1f);
+            string shown = Look();
+            Wait(4.5f);
+            Assert.Equal(shown, Look());
         }
 
         [Fact]
@@ -196,6 +217,11 @@ namespace Game.Tests
             StartService(epubs);
             CreateAccount("ann@example.org", "secret1");
             Start();
+            Pops.instance.LoadProducts();
+            Pops.instance.SessionAuth();
+            Pops.instance.Login("ann@example.org", "secret1");
+            Wait(1);
+            Assert.True(Pops.instance.IsLoggedIn());
             LogIn("ann@example.org", "secret1");
             Assert.True(File.Exists(data + "/ownership.dat"));
             Assert.Equal("userId=1000", File.ReadAllText(data + "/ownership.dat").Trim());
@@ -214,6 +240,8 @@ namespace Game.Tests
             bool failed = false;
             Pops.instance.StartCoroutine(Pops.instance.LoadEpub("blackadderbook1.epub", reader => title = reader.metadata.title, () => failed = true));
             Pops.instance.StartCoroutine(Pops.instance.LoadEpub("missing.epub", reader => { }, () => failed = true));
+            Pops.instance.StartCoroutine(Pops.instance.LoadEpub("blackadderbook1.epub"));
+            Pops.instance.StartCoroutine(Pops.instance.LoadEpub("missing.epub"));
             Wait(1);
             Assert.Equal("The Lantern Keeper", title);
             Assert.True(failed);

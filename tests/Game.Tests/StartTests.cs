@@ -19,6 +19,13 @@ namespace Game.Tests
             Assert.True(SoundController.instance.music.isPlaying);
             Assert.Equal("01_Main_Title", SoundController.instance.music.clip.name);
             Assert.Equal(StoryStatus.AVAILABLE, GameController.instance.GetCheckPoint("chapter2").status);
+
+            // The loading screen shown again while it fades out stays shown.
+            LoadingScreenController.instance.Show();
+            LoadingScreenController.instance.Hide();
+            LoadingScreenController.instance.Show("Loading tales ...");
+            Wait(1);
+            Shows("LoadingText: Loading tales ...");
         }
 
         [Fact]
