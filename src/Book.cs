@@ -80,6 +80,7 @@ public partial class Book : MonoBehaviour
     private int oldIndex;
 
     private List<GameObject> children = new List<GameObject>();
+    private Coroutine revealRoutine;
     private List<Page> pages = new List<Page>();
 
     private Story story;
@@ -385,6 +386,7 @@ public partial class Book : MonoBehaviour
         diceRoll.gameObject.SetActive(false);
         autolink = null;
 
+        if (revealRoutine != null) StopCoroutine(revealRoutine);
         // Listeners are removed first so no closure on a destroyed component can fire.
         foreach (GameObject child in children)
         {
@@ -478,7 +480,7 @@ public partial class Book : MonoBehaviour
             }
             else
             {
-                StartCoroutine(RevealComponents());
+                revealRoutine = StartCoroutine(RevealComponents());
             }
             
             if (!autoPlay)

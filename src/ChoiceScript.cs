@@ -32,6 +32,7 @@ public class ChoiceScript : MonoBehaviour
             Destroy(child);
         }
         children.Clear();
+        choiceList.Clear();
         
         // Each link gets a divider before its button, so children holds two objects per link.
         foreach (var link in links)
@@ -46,8 +47,6 @@ public class ChoiceScript : MonoBehaviour
             
             entry.GetComponent<Button>().onClick.AddListener(MakeChoice(link));
             
-            // choiceList is appended to but never cleared here, so it keeps growing across calls
-            // and may hold destroyed objects.
             choiceList.Add(entry);
             children.Add(entry);
         }

@@ -31,6 +31,12 @@ public class CutoutEffect : MonoBehaviour
         }
     }
 
+    void OnDestroy()
+    {
+        Destroy(maskMaterial);
+        Destroy(material);
+    }
+
     // if isRevealed is set to true, the effect starts fully revealed
     public void Init(bool isRevealed = false)
     {

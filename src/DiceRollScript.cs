@@ -50,8 +50,7 @@ public class DiceRollScript : MonoBehaviour
         Debug.Log("iconIndex: " + iconIndex);
         Debug.Log("target: " + target);
 
-        targetDice.sprite = Sprite.Create(diceSprites[iconIndex].texture, diceSprites[iconIndex].rect,
-            diceSprites[iconIndex].pivot);
+        targetDice.sprite = diceSprites[iconIndex];
     }
 
 
@@ -71,24 +70,21 @@ public class DiceRollScript : MonoBehaviour
             {
                 if (success)
                 {
-                    dice1.sprite = Sprite.Create(diceSprites[type].texture, diceSprites[type].rect,
-                        diceSprites[type].pivot);
+                    dice1.sprite = diceSprites[type];
                 }
                 else
                 {
                     // On a failed roll dice 1 still shows the target icon about 95% of the time,
                     // and dice 2 about 80%, so the result stays in doubt until dice 3.
                     var tmpType = Random.value > .05 ? type : Random.Range(0, diceSprites.Count);
-                    dice1.sprite = Sprite.Create(diceSprites[tmpType].texture, diceSprites[tmpType].rect,
-                        diceSprites[tmpType].pivot);
+                    dice1.sprite = diceSprites[tmpType];
                 }
             }
             else if (counter <= spins1)
             {
                 // Offsets of 0, 1 and 2 keep the three spinning dice on different faces on the
                 // same tick.
-                dice1.sprite = Sprite.Create(diceSprites[counter % diceSprites.Count].texture,
-                    diceSprites[counter % diceSprites.Count].rect, diceSprites[counter % diceSprites.Count].pivot);
+                dice1.sprite = diceSprites[counter % diceSprites.Count];
 
             }
 
@@ -97,21 +93,17 @@ public class DiceRollScript : MonoBehaviour
             {
                 if (success)
                 {
-                    dice2.sprite = Sprite.Create(diceSprites[type].texture, diceSprites[type].rect,
-                        diceSprites[type].pivot);
+                    dice2.sprite = diceSprites[type];
                 }
                 else
                 {
                     var tmpType = Random.value > .20 ? type : Random.Range(0, diceSprites.Count);
-                    dice2.sprite = Sprite.Create(diceSprites[tmpType].texture, diceSprites[tmpType].rect,
-                        diceSprites[tmpType].pivot);
+                    dice2.sprite = diceSprites[tmpType];
                 }
             }
             else if (counter <= spins2)
             {
-                dice2.sprite = Sprite.Create(diceSprites[(counter + 1) % diceSprites.Count].texture,
-                    diceSprites[(counter + 1) % diceSprites.Count].rect,
-                    diceSprites[(counter + 1) % diceSprites.Count].pivot);
+                dice2.sprite = diceSprites[(counter + 1) % diceSprites.Count];
             }
 
             // dice 3
@@ -119,16 +111,13 @@ public class DiceRollScript : MonoBehaviour
             {
                 if (success)
                 {
-                    dice3.sprite = Sprite.Create(diceSprites[type].texture, diceSprites[type].rect,
-                        diceSprites[type].pivot);
+                    dice3.sprite = diceSprites[type];
                     text.text = "Success!";
                 }
                 else
                 {
                     var failType = GetRandomNonSuccessType(type);
-                    dice3.sprite = Sprite.Create(diceSprites[failType].texture,
-                        diceSprites[failType].rect,
-                        diceSprites[failType].pivot);
+                    dice3.sprite = diceSprites[failType];
                     text.text = "Fail!";
                 }
 
@@ -141,9 +130,7 @@ public class DiceRollScript : MonoBehaviour
             }
             else
             {
-                dice3.sprite = Sprite.Create(diceSprites[(counter + 2) % diceSprites.Count].texture,
-                    diceSprites[(counter + 2) % diceSprites.Count].rect,
-                    diceSprites[(counter + 2) % diceSprites.Count].pivot);
+                dice3.sprite = diceSprites[(counter + 2) % diceSprites.Count];
             }
 
             yield return new WaitForSeconds(duration);

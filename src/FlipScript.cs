@@ -203,9 +203,9 @@ public class FlipScript : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDr
         var checkCorner = (rt.anchorMin.y == 1 || rt.anchorMin.y == 0);
         var v = new Vector2();
 
-        // diffX is 0.5 with the pointer at the left edge and 0 at the right edge; scalePercentage
+        // diffX is 1 with the pointer at the left edge and 0 at the right edge; scalePercentage
         // peaks at 1 in the middle and falls to 0 at either edge.
-        var diffX = (1 - normalizedX / canvasWidth )/2;
+        var diffX = (1 - normalizedX / canvasWidth );
         var scalePercentage = (1-(0.5f - diffX) * (0.5f - diffX)/0.25f);
 
         var tmpV = backsideShadow.gameObject.transform.localScale;
@@ -301,9 +301,8 @@ public class FlipScript : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDr
             {
                 var tPos = new Vector3(-bookWidth * 2, 0, 0);
 
-                // Uses fixedDeltaTime inside Update, so the easing speed does not follow the frame
-                // rate.
-                var v = Vector3.Lerp(rt.anchoredPosition3D, tPos, Time.fixedDeltaTime * speed);
+                // Scaled by the frame's deltaTime, so the easing speed follows the frame rate.
+                var v = Vector3.Lerp(rt.anchoredPosition3D, tPos, Time.deltaTime * speed);
 
                 rt.anchoredPosition3D = v;
 
@@ -337,7 +336,7 @@ public class FlipScript : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDr
             else if (currentLerpTarget == LerpTarget.Flip)
             {
                 speed = lerpSpeed;
-                var v = Vector3.Lerp(rt.anchoredPosition3D, Vector3.zero, Time.fixedDeltaTime * speed);
+                var v = Vector3.Lerp(rt.anchoredPosition3D, Vector3.zero, Time.deltaTime * speed);
                 rt.anchoredPosition3D = v;
 
                 var diffX = v.x;
@@ -366,7 +365,7 @@ public class FlipScript : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDr
             {
                 speed = lerpSpeed;
 
-                var v = Vector3.Lerp(rt.anchoredPosition3D, Vector3.zero, Time.fixedDeltaTime * speed);
+                var v = Vector3.Lerp(rt.anchoredPosition3D, Vector3.zero, Time.deltaTime * speed);
                 rt.anchoredPosition3D = v;
 
                 var diffX = v.x;

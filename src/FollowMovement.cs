@@ -13,13 +13,18 @@ public class FollowMovement : MonoBehaviour
     public float followSpeed = 1;
 
 	/// <summary>
-	/// Static list is filled in Start and never emptied, so destroyed followers stay in it.
+	/// Static list: each follower joins in Start and leaves in OnDestroy.
 	/// </summary>
 	private static List<FollowMovement> followers = new List<FollowMovement>();
 
 	private void Start()
 	{
 		followers.Add(this);
+	}
+
+	private void OnDestroy()
+	{
+		followers.Remove(this);
 	}
 
 	public static void ForceUpdateAllFollowers()

@@ -101,7 +101,7 @@ public class SoundController : MonoBehaviour
         Debug.Log("Play sound: " + soundPath);
         Debug.Log("Name: " + clip.name);
 
-        Play(clip, loop, 1, clipTypeMap.GetString(clip.name));
+        Play(clip, loop, overrideVolume, clipTypeMap.GetString(clip.name));
     }
 
     void Play(AudioClip clip, bool loop = false, float overrideVolume = 1, string type = "effect")

@@ -65,9 +65,7 @@ public class ViewCharacter : View {
 
         // icon
         Sprite sprite = ResourceController.instance.LoadSprite(this.currentVariables.GetString("$current_weapon"));
-        // A new Sprite is built from the loaded sprite's texture, rect and pivot; this throws if
-        // LoadSprite returned null for the weapon name.
-        this.weaponImage.sprite = Sprite.Create(sprite.texture, sprite.rect, sprite.pivot);
+        this.weaponImage.sprite = sprite;
         this.weaponText.text = this.currentVariables.GetString("$current_weapon");
 
         // The weapon is set before this check, so it still shows when the story has no sorted
@@ -97,7 +95,7 @@ public class ViewCharacter : View {
 
             // Icon names drop the "$" prefix, so "$strength" loads "strength_icon".
             Sprite s = ResourceController.instance.LoadSprite(trait.Replace("$", string.Empty) + "_icon");
-            helper.image.sprite = Sprite.Create(s.texture, s.rect, s.pivot);
+            helper.image.sprite = s;
 
             // Tracked so the next Render can destroy it.
             this.children.Add(gameObject);

@@ -70,11 +70,10 @@ public class ViewRelations : View {
 				helper.short_description.text = relationData.GetString("description", "No description");
 
 				var char1 = ResourceController.instance.LoadSprite(relationData.GetString("icon"));
-				helper.image.sprite = Sprite.Create(char1.texture, char1.rect, char1.pivot);
+				helper.image.sprite = char1;
 
 				var relationValue = RelationController.instance.GetRelation(key);
-				// This is the change since the last sighting. It is negative when the relation
-				// dropped.
+				// The value before the last sighted change. It is higher when the relation dropped.
 				var sightedRelationValue = relationValue - RelationController.instance.GetSightedRelation(key);
 
 				// On a gain, the older value is drawn as the main bar and the new value as the
@@ -111,7 +110,7 @@ public class ViewRelations : View {
 						var eventHelper = eventChild.GetComponent<RelationBarStatusHelper>();
 						
 						var iconSprite = ResourceController.instance.LoadSprite(status);
-						eventHelper.icon.sprite = Sprite.Create(iconSprite.texture, iconSprite.rect, iconSprite.pivot);
+						eventHelper.icon.sprite = iconSprite;
 						eventHelper.description.text = statusHash.GetString(status);
 					}
 

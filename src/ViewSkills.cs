@@ -49,8 +49,8 @@ public class ViewSkills : View {
 				var helper = child.GetComponent<SkillBarHelper>();
 
 				var skillValue = SkillController.instance.GetSkill(key);
-				// This is the difference from the last sighted value. A positive result draws the
-				// previous level with a positive overlay; otherwise the overlay shows a loss.
+				// The level before the last sighted change. A lower one draws the previous level with a
+				// positive overlay; otherwise the overlay shows a loss.
 				var sightedSkillValue = skillValue - SkillController.instance.GetSightedSkill(key);
 
 				helper.full_name.text = skillValue + " - " + currentVariables.GetString(key + "_name", "No name");
@@ -71,7 +71,7 @@ public class ViewSkills : View {
 				
 				// The icon name is the key with "$" removed and "_icon" appended.
 				var skillSprite = ResourceController.instance.LoadSprite(key.Replace("$", string.Empty) + "_icon");
-				helper.image.sprite = Sprite.Create(skillSprite.texture, skillSprite.rect, skillSprite.pivot);
+				helper.image.sprite = skillSprite;
 
 				children.Add(child);
 

@@ -1,5 +1,5 @@
 // Stand-in for the game engine's player loop: message dispatch (Awake, OnEnable, Start, Update,
-// LateUpdate, OnDisable, OnApplicationFocus), fixed-step frames, coroutines, deferred Destroy,
+// LateUpdate, OnDisable, OnDestroy, OnApplicationFocus), fixed-step frames, coroutines, deferred Destroy,
 // Instantiate's hierarchy clone (serialized fields and persistent listeners, pointed at the
 // clone's own objects) and the main-thread queue that HTTP replies arrive on.
 using System;
@@ -185,6 +185,7 @@ namespace UnityEngine
             {
                 if (c is MonoBehaviour mb) StopCoroutines(mb);
                 if (c.awoken && c is Behaviour b && b.enabled && c.gameObject.activeInHierarchy) Send(c, "OnDisable");
+                if (c.awoken) Send(c, "OnDestroy");
                 c.destroyed = true;
                 RemoveSame(c.gameObject.components, c);
             }
@@ -194,7 +195,11 @@ namespace UnityEngine
         private static void MarkDestroyed(GameObject go)
         {
             go.destroyed = true;
-            foreach (Component c in go.components) c.destroyed = true;
+            foreach (Component c in go.components.ToList())
+            {
+                if (c.awoken) Send(c, "OnDestroy");
+                c.destroyed = true;
+            }
             foreach (Transform child in go.transform.children.ToList()) MarkDestroyed(child.gameObject);
             RemoveSame(objects, go);
         }
