@@ -99,25 +99,27 @@ public class FormatParser
                     break;
                 // A gesture or tap tag interrupts the pass only when it sits past the resume
                 // point, or when parsing starts at 0. The "x" insertion makes the next call skip
-                // it. If neither holds, the loop breaks and recurses past it without neutralising
-                // it.
+                // it. If neither holds, the pass goes on past the neutralised tag. The end index
+                // counts in the text after its leading whitespace is removed.
                 case "[gesture":
+                    text = text.Insert(nextMatchIndex + 1, "x");
                     if (nextMatchIndex > index || index == 0)
                     {
                         return new PassageTextResult
                         {
-                            text = RemoveEmptyMultilines(text).Insert(nextMatchIndex + 1, "x"),
-                            endIndex = nextMatchIndex + 1
+                            text = RemoveEmptyMultilines(text),
+                            endIndex = nextMatchIndex + 1 - (text.Length - RemoveEmptyMultilines(text).Length)
                         };
                     }
                     break;
                 case "[tap":
+                    text = text.Insert(nextMatchIndex + 1, "x");
                     if (nextMatchIndex > index || index == 0)
                     {
                         return new PassageTextResult
                         {
-                            text = RemoveEmptyMultilines(text).Insert(nextMatchIndex + 1, "x"),
-                            endIndex = nextMatchIndex + 1
+                            text = RemoveEmptyMultilines(text),
+                            endIndex = nextMatchIndex + 1 - (text.Length - RemoveEmptyMultilines(text).Length)
                         };
                     }
                     break;
@@ -250,7 +252,7 @@ public class FormatParser
         public static string ParseComment(string text, int startIndex)
         {
             string end = "-->";
-            var lastIndex = text.IndexOf(end) + end.Length;
+            var lastIndex = text.IndexOf(end, startIndex) + end.Length;
             return text.Remove(startIndex, lastIndex - startIndex);
         }
 
@@ -378,7 +380,7 @@ public class FormatParser
                 {
                     if (value.Contains("it"))
                     {
-                        value = value.Replace("it", GetVariableValue(key, variables).ToString());
+                        value = Regex.Replace(value, @"(?<![$\w])it\b", GetVariableValue(key, variables).ToString());
                     }
 
                     string[] numbers = value.Split('*');
@@ -393,7 +395,7 @@ public class FormatParser
                 {
                     if (value.Contains("it"))
                     {
-                        value = value.Replace("it", GetVariableValue(key, variables).ToString());
+                        value = Regex.Replace(value, @"(?<![$\w])it\b", GetVariableValue(key, variables).ToString());
                     }
 
                     string[] numbers = value.Split('/');
@@ -409,7 +411,7 @@ public class FormatParser
                 {
                     if (value.Contains("it"))
                     {
-                        value = value.Replace("it", GetVariableValue(key, variables).ToString());
+                        value = Regex.Replace(value, @"(?<![$\w])it\b", GetVariableValue(key, variables).ToString());
                     }
 
                     string[] numbers = value.Split('+');
@@ -424,7 +426,7 @@ public class FormatParser
                 {
                     if (value.Contains("it"))
                     {
-                        value = value.Replace("it", GetVariableValue(key, variables).ToString());
+                        value = Regex.Replace(value, @"(?<![$\w])it\b", GetVariableValue(key, variables).ToString());
                     }
 
                     string[] numbers = value.Split('-');
@@ -547,9 +549,8 @@ public class FormatParser
         }
 
         /// <summary>
-        /// Joins parts left to right with no precedence between and/or. A true part after " or "
-        /// returns true at once. A false part joined by " and " returns false at once. Example: in
-        /// "a or b and c", a true "a" returns true without checking the rest.
+        /// Joins parts with " and " binding tighter than " or ", so "a and b or c" is true when c is.
+        /// Example: in "a or b and c", a true "a" returns true without checking the rest.
         /// </summary>
         public static bool EvaluateConditional(string conditional, Hashtable variables)
         {
@@ -560,37 +561,23 @@ public class FormatParser
                 return EvaluateConditionalPart(conditional, variables);
             }
 
-            // Stays false unless some " and " part was true. A chain made only of " or " parts
-            // that are all false returns false.
+            // " and " binds tighter than " or ": result holds the current run of " and " parts,
+            // and an " or " returns true once that run is true, then starts a new run.
             bool result = false;
 
             for (int i = 0; i < condOperators.Count; i++)
             {
                 Match match = condOperators[i];
 
-                // The text before the first operator is checked here using that operator's
-                // meaning. The loop body then checks the part that follows each operator.
+                // The text before the first operator starts the first run. The loop body then
+                // checks the part that follows each operator.
                 if (i == 0)
                 {
                     int endIndex = match.Index - 1;
                     int startIndex = 0;
 
                     string condition = conditional.Substring(startIndex, endIndex - startIndex + 1);
-                    if (match.Value == " or " && EvaluateConditionalPart(condition, variables))
-                    {
-                        return true;
-                    }
-                    else if (match.Value == " and ")
-                    {
-                        if (!EvaluateConditionalPart(condition, variables))
-                        {
-                            return false;
-                        }
-                        else
-                        {
-                            result = true;
-                        }
-                    }
+                    result = EvaluateConditionalPart(condition, variables);
                 }
 
                 int end = conditional.Length - 1;
@@ -603,20 +590,17 @@ public class FormatParser
 
                 string condition2 = conditional.Substring(start, end - start + 1);
 
-                if (match.Value == " or " && EvaluateConditionalPart(condition2, variables))
+                if (match.Value == " or ")
                 {
-                    return true;
+                    if (result)
+                    {
+                        return true;
+                    }
+                    result = EvaluateConditionalPart(condition2, variables);
                 }
                 else if (match.Value == " and ")
                 {
-                    if (!EvaluateConditionalPart(condition2, variables))
-                    {
-                        return false;
-                    }
-                    else
-                    {
-                        result = true;
-                    }
+                    result = result && EvaluateConditionalPart(condition2, variables);
                 }
             }
 
@@ -883,7 +867,7 @@ public class FormatParser
             }
 
             // Adds the trailing plain text after the last tag.
-            if (nextStartIndex < text.Length - 1)
+            if (nextStartIndex < text.Length)
             {
                 string simpleText = text.Substring(nextStartIndex, text.Length - nextStartIndex).Trim(trim);
                 if (!string.IsNullOrEmpty(simpleText))
@@ -1022,8 +1006,7 @@ public class FormatParser
                 }
             }
 
-            // Sorted from highest to lowest value. The random result breaks ties between equal
-            // values, so their order can change on every rebuild.
+            // Sorted from highest to lowest value. Ties between equal values are ordered by name.
             traits.Sort((traitA, traitB) =>
             {
                 if (traitA.Value > traitB.Value)
@@ -1040,7 +1023,7 @@ public class FormatParser
                 if (traitA.Key == traitB.Key)
                     return 0;
 
-                return UnityEngine.Random.Range(0, 2) - 1;
+                return string.CompareOrdinal(traitA.Key, traitB.Key);
             });
 
             // Stores each rank position by name and also stores the whole list.
@@ -1272,9 +1255,9 @@ public class FormatParser
         /// </summary>
         public static string ParseInlineImage(string text, int index)
         {
-            string image = text.Substring(index, text.IndexOf(")") + 1 - index).Replace("(inline:", "<sprite=")
+            string image = text.Substring(index, text.IndexOf(")", index) + 1 - index).Replace("(inline:", "<sprite=")
                 .Replace(")", ">").Replace(" ", string.Empty);
-            text = text.Remove(index, text.IndexOf(")") + 1 - index);
+            text = text.Remove(index, text.IndexOf(")", index) + 1 - index);
             text = text.Insert(index, image);
             return text;
         }
@@ -1508,7 +1491,7 @@ public class FormatParser
         public static TextEffect ParseTextEffectFromTag(string text)
         {
             string withoutBracket = Regex.Replace(text, @"\]|\[", string.Empty).Trim();
-            MatchCollection matches = Regex.Matches(withoutBracket, @"\w+|[""&quot;][\/\w\s]*[""&quot;]");
+            MatchCollection matches = Regex.Matches(withoutBracket, @"\w+|(?:""|&quot;)[\/\w\s]*(?:""|&quot;)");
 
             string[] split = new string[matches.Count];
             int index = 0;

@@ -117,7 +117,7 @@ public class GameController : MonoBehaviour
 		if(File.Exists(Application.persistentDataPath + path))
 		{
 			BinaryFormatter bf = new BinaryFormatter();
-			FileStream file = File.Open(Application.persistentDataPath + path, FileMode.Open);
+			using FileStream file = File.Open(Application.persistentDataPath + path, FileMode.Open);
 			GameData tempData = (GameData)bf.Deserialize(file);
 			file.Close();
 
@@ -220,7 +220,7 @@ public class GameController : MonoBehaviour
 	private void Save()
 	{
 		BinaryFormatter bf = new BinaryFormatter();
-		FileStream file = File.Create(Application.persistentDataPath + GetSavePath());
+		using FileStream file = File.Create(Application.persistentDataPath + GetSavePath());
 
 		GameData data = new GameData();
 		data.currentStory = currentStoryName;

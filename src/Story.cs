@@ -32,7 +32,7 @@ public class PassageLink {
         name = name.Trim();
         // The requirement is everything after the first colon that precedes an ampersand. Each '&'
         // is turned into '$' before evaluation.
-        Match reqMatch = Regex.Match(name, @":[\s]*[&(&amp;)]");
+        Match reqMatch = Regex.Match(name, @":[\s]*(&amp;|&)");
         if (reqMatch.Success) {
             int reqIndex = reqMatch.Index + @":".Length;
             requirement = name.Substring(reqIndex, name.Length - reqIndex).Replace("&", "$").Trim();
@@ -189,7 +189,8 @@ public class Story {
 
             int offset = 0;
 
-            while (offset < passageText.Length) {
+            // An empty last chapter still makes one page, the one that links to victory.
+            while (offset < passageText.Length || (offset == 0 && i == chapters.Count - 1)) {
                 string lineText = passageText;
                 if (passageText.Length > maxCharacters) {
                     if (passageText.Length > offset + maxCharacters) {

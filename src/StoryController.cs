@@ -177,7 +177,7 @@ public class StoryController : MonoBehaviour {
         if(story.Type == StoryType.EPUB)
         {
             CheckPoint cp = gameController.GetCheckPoint(story.Name);
-            if(cp.status == StoryStatus.READING)
+            if(cp != null && cp.status == StoryStatus.READING)
             {
                 ContinueStory(story);
             }
@@ -189,11 +189,11 @@ public class StoryController : MonoBehaviour {
         else if(story.Type == StoryType.BIG)
         {
             CheckPoint cp = gameController.GetCheckPoint(story.Name);
-            if (cp.status == StoryStatus.READING)
+            if (cp != null && cp.status == StoryStatus.READING)
             {
                 ContinueStory(story);
             }
-            else if (cp.status == StoryStatus.COMPLETED)
+            else if (cp != null && cp.status == StoryStatus.COMPLETED)
             {
                 ModalController.instance.CreateDialog("Warning!", "Progress will be lost if you restart from this chapter. Please think twice before pressing restart.", "Restart", () => {
                 }, () => {
@@ -208,7 +208,7 @@ public class StoryController : MonoBehaviour {
         else if (story.Type == StoryType.SMALL) 
         {
             CheckPoint cp = gameController.GetCheckPoint(story.Name);
-            if (cp.status == StoryStatus.READING)
+            if (cp != null && cp.status == StoryStatus.READING)
             {
                 ContinueStory(story);
             }

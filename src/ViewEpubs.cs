@@ -49,9 +49,7 @@ public class ViewEpubs : View {
 
     public void RenderStories(List<CheckPoint> checkpoints) {
 
-        // The comparer never returns 0, so stories with equal chapter numbers have no stable
-        // order.
-        checkpoints.Sort((CheckPoint cp1, CheckPoint cp2) => cp1.story.data.chapter < cp2.story.data.chapter ? -1 : 1);
+        checkpoints.Sort((CheckPoint cp1, CheckPoint cp2) => cp1.story.data.chapter.CompareTo(cp2.story.data.chapter));
 
         StoryStatus lastStatus = StoryStatus.COMPLETED;
 

@@ -32,9 +32,8 @@ public class ViewTales : View {
 
 	public void RenderStories(List<CheckPoint> checkpoints){
 
-		// Sorts by chapter in ascending order. The comparer never returns 0, even for equal
-		// chapters.
-		checkpoints.Sort((cp1, cp2) => cp1.story.data.chapter < cp2.story.data.chapter ? -1 : 1);
+		// Sorts by chapter in ascending order.
+		checkpoints.Sort((cp1, cp2) => cp1.story.data.chapter.CompareTo(cp2.story.data.chapter));
 
 		var previousStatus = StoryStatus.COMPLETED;
 

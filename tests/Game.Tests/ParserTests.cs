@@ -43,6 +43,9 @@ namespace Game.Tests
             Assert.Equal(new object[] { 1, "two", 3 }, new[] { map["a"], map["b"], map["c"] });
             Assert.Equal(3, FormatParser.GetVariableValue("$map's c", v));
             Assert.Equal(0, FormatParser.GetVariableValue("$missing", v));
+
+            FormatParser.ParsePassageText("(set: $wit to 2)(set: $wit to it * $wit)", 0, v);
+            Assert.Equal(4f, v["$wit"]);
         }
 
         [Fact]
@@ -55,7 +58,9 @@ namespace Game.Tests
             Assert.Equal("poor", Parse("(if: $gold < 10)[rich](else-if: $gold is 16)[exact](else:)[poor]"));
             Assert.Equal("", Parse("(if: $flag)[shown]"));
             Assert.Equal("a", Parse("(if: not $flag)[a]"));
-            Assert.Equal("x", Parse("(if: $flag or $gold is 15 and $gold > 20)[x](else:)[y]"));
+            Assert.Equal("y", Parse("(if: $flag or $gold is 15 and $gold > 20)[x](else:)[y]"));
+            Assert.Equal("x", Parse("(if: $gold is 15 and $flag or $gold > 10)[x](else:)[y]"));
+            Assert.Equal("y", Parse("(if: $flag or $flag and $gold is 15)[x](else:)[y]"));
             Assert.Equal("y", Parse("(if: $gold is 15 and $flag)[x](else:)[y]"));
             Assert.Equal("has", Parse("(if: $map contains \"key\")[has]"));
             Assert.Equal("b then", Parse("(if: $gold > 10)[(if: $flag)[a](else:)[b]] then"));
@@ -69,6 +74,14 @@ namespace Game.Tests
                 "<!-- note -->(color: red)[Red](#ff0000)[Hex](size: 20)[Big](font: \"Sans\")[Plain](put: \"met\" into $log)(put: $gold into $log)", 0, v);
             Assert.Equal("<red>Red</color><#ff0000>Hex</color><size=20>Big</size><font=\"Sans\">Plain</font>", r.text);
             Assert.Equal(new ArrayList { "met", 15 }, v["$log"]);
+            Assert.Equal("Hi (there) <sprite=star>", FormatParser.ParsePassageText("Hi (there) (inline: star)", 0, v).text);
+            Assert.Equal("The gate opens", FormatParser.ParseTextEffectFromTag("[effect fade &quot;The gate opens&quot;]").text);
+
+            // A gesture stops the pass; one the resume point has passed is skipped.
+            PassageTextResult g = FormatParser.ParsePassageText("\n\n[gesture swipe]after", 0, v);
+            Assert.Equal("[xgesture swipe]after", g.text);
+            Assert.Equal(1, g.endIndex);
+            Assert.Equal("[xtap]after", FormatParser.ParsePassageText("(set: $a to 1)\n[tap]after", 0, v).text);
             Assert.Equal("<i>a</i> <b>b</b> <sup>c</sup> it’s", FormatParser.ReplaceStyleTags("//a// ''b'' ^^c^^ it&#39;s"));
         }
 
@@ -142,10 +155,12 @@ namespace Game.Tests
             Assert.Equal("$has_key", locked.Requirement);
             Assert.True(locked.IsRequirementSuccessful(new Hashtable { ["$has_key"] = true }));
             Assert.False(locked.IsRequirementSuccessful(new Hashtable { ["$has_key"] = false }));
+            Assert.Null(new PassageLink("[[Wait->Gate: at dawn]]").Requirement);
             Assert.True(result.links[0].IsRequirementSuccessful(new Hashtable()));
 
             Assert.Equal(new List<string> { "Text", "[xskill a 1]", "more", "[image x.png]" },
                 FormatParser.SplitPassageText(" Text [xskill a 1]\n more [image x.png]"));
+            Assert.Equal(new List<string> { "[xskill a 1]", "." }, FormatParser.SplitPassageText("[xskill a 1]."));
         }
     }
 }
