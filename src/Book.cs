@@ -1312,7 +1312,7 @@ public partial class Book : MonoBehaviour
         else
         {
             Debug.Log("Clicked passage: " + name);
-            Passage passage = story.GetPassagyByName(name);
+            Passage passage = story.GetPassageByName(name);
             if (passage == null)
             {
                 Debug.Log("Bad passage link!");

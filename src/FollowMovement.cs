@@ -35,12 +35,12 @@ public class FollowMovement : MonoBehaviour
 			// configured speed.
 			var tmp = follower.followSpeed;
 			follower.followSpeed = 1;
-			follower.DuperUpdate();
+			follower.FollowTarget();
 			follower.followSpeed = tmp;
 		}
 	}
 
-	public void DuperUpdate()
+	public void FollowTarget()
 	{
 		if (target == null) return;
 

@@ -430,9 +430,9 @@ public class FormatParser
                     }
 
                     string[] numbers = value.Split('-');
-                    int plusValue = Convert.ToInt32(GetVariableValue(numbers[0], variables)) -
-                                    Convert.ToInt32(GetVariableValue(numbers[1], variables));
-                    return new KeyValuePair<string, object>(key, plusValue);
+                    int minusValue = Convert.ToInt32(GetVariableValue(numbers[0], variables)) -
+                                     Convert.ToInt32(GetVariableValue(numbers[1], variables));
+                    return new KeyValuePair<string, object>(key, minusValue);
                 }
 
                 if (varIndex > -1)
@@ -588,7 +588,7 @@ public class FormatParser
                     end = condOperators[i + 1].Index - 1;
                 }
 
-                string condition2 = conditional.Substring(start, end - start + 1);
+                string nextCondition = conditional.Substring(start, end - start + 1);
 
                 if (match.Value == " or ")
                 {
@@ -596,11 +596,11 @@ public class FormatParser
                     {
                         return true;
                     }
-                    result = EvaluateConditionalPart(condition2, variables);
+                    result = EvaluateConditionalPart(nextCondition, variables);
                 }
                 else if (match.Value == " and ")
                 {
-                    result = result && EvaluateConditionalPart(condition2, variables);
+                    result = result && EvaluateConditionalPart(nextCondition, variables);
                 }
             }
 
@@ -970,12 +970,12 @@ public class FormatParser
             string temp = text.Substring(startIndex, end - startIndex);
             var split = temp.Split(' ');
 
-            string plane = split[1];
+            string retinueKey = split[1];
             Hashtable retinueVar = variables.GetHashtable("$retinue");
-            int retinue = retinueVar.GetInt(plane);
+            int retinue = retinueVar.GetInt(retinueKey);
             int value = Convert.ToInt32(split[2]);
 
-            retinueVar[plane] = retinue + value;
+            retinueVar[retinueKey] = retinue + value;
 
             text = text.Insert(startIndex + 1, "x");
 
@@ -1271,13 +1271,13 @@ public class FormatParser
             int tagEndIndex = FindTagEndIndex(text, index);
             int openBracketIndex = text.IndexOf("[", index) + 1;
 
-            string color = text.Substring(index, openBracketIndex - index);
+            string sizeTag = text.Substring(index, openBracketIndex - index);
 
-            color = Regex.Replace(color, @"\(text-size:|\(size:", "<size=");
+            sizeTag = Regex.Replace(sizeTag, @"\(text-size:|\(size:", "<size=");
             // The greedy ".*" runs from the first ")" to the last "[" in the prefix, and the whole
             // span becomes ">".
-            color = Regex.Replace(color, @"\).*\[", ">");
-            color = Regex.Replace(color, @" ", string.Empty);
+            sizeTag = Regex.Replace(sizeTag, @"\).*\[", ">");
+            sizeTag = Regex.Replace(sizeTag, @" ", string.Empty);
 
             string innerText = text.Substring(openBracketIndex, tagEndIndex + 1 - openBracketIndex);
 
@@ -1288,7 +1288,7 @@ public class FormatParser
             // same index, opening tag last so that it ends up in front.
             text = text.Remove(index, tagEndIndex + 1 - index);
             text = text.Insert(index, innerText);
-            text = text.Insert(index, color);
+            text = text.Insert(index, sizeTag);
             return text;
         }
 
@@ -1301,10 +1301,10 @@ public class FormatParser
             int tagEndIndex = FindTagEndIndex(text, index);
             int openBracketIndex = text.IndexOf("[", index) + 1;
 
-            string color = text.Substring(index, openBracketIndex - index);
+            string fontTag = text.Substring(index, openBracketIndex - index);
 
-            color = Regex.Replace(color, @"\(font:\s*", "<font=");
-            color = Regex.Replace(color, @"\).*\[", ">");
+            fontTag = Regex.Replace(fontTag, @"\(font:\s*", "<font=");
+            fontTag = Regex.Replace(fontTag, @"\).*\[", ">");
 
             string innerText = text.Substring(openBracketIndex, tagEndIndex + 1 - openBracketIndex);
 
@@ -1313,7 +1313,7 @@ public class FormatParser
 
             text = text.Remove(index, tagEndIndex + 1 - index);
             text = text.Insert(index, innerText);
-            text = text.Insert(index, color);
+            text = text.Insert(index, fontTag);
             return text;
         }
 
@@ -1357,19 +1357,19 @@ public class FormatParser
 
             int tagEndIndex = text.IndexOf("]", index);
 
-            int tagStart = 0;
+            int depth = 0;
 
             foreach (Match match in matches)
             {
                 if (match.Value == "[")
                 {
-                    tagStart++;
+                    depth++;
                 }
                 else if (match.Value == "]")
                 {
-                    tagStart--;
+                    depth--;
 
-                    if (tagStart == 0)
+                    if (depth == 0)
                     {
                         tagEndIndex = index + match.Index;
                         break;

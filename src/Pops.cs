@@ -355,16 +355,10 @@ public class Pops : MonoBehaviour
 		sessionData.timestamp = reader.ReadLine() ?? string.Empty;
 		reader.Close();
 		
-		// The locals are named crosswise, but each value ends up in the session field of its own
-		// name.
-		string token = sessionData.timestamp;
-		string cookie = sessionData.token;
-		string userid = sessionData.userid;
-		
 		session = new JSONObject();
-		session.SetField("timestamp", token);
-		session.SetField("token", cookie);
-		session.SetField("userid", userid);
+		session.SetField("timestamp", sessionData.timestamp);
+		session.SetField("token", sessionData.token);
+		session.SetField("userid", sessionData.userid);
 	}
 	
 	void SaveSession() {

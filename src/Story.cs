@@ -262,7 +262,7 @@ public class Story {
     /// <summary>
     /// Returns the first passage with an exactly matching, case-sensitive name, or null.
     /// </summary>
-    public Passage GetPassagyByName(string name) {
+    public Passage GetPassageByName(string name) {
         foreach (Passage passage in this.Passages) {
             if (name == passage.Name) {
                 return passage;

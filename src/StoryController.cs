@@ -166,7 +166,7 @@ public class StoryController : MonoBehaviour {
 
         if (history.passageLinks.Count > 0)
         {
-            index = story.GetPassagyByName(history.passageLinks[history.passageLinks.Count - 1].Name).PID - 1;
+            index = story.GetPassageByName(history.passageLinks[history.passageLinks.Count - 1].Name).PID - 1;
         }
 
         return index;

@@ -69,8 +69,8 @@ public class ViewRelations : View {
 				helper.full_name.text = relationData.GetString("name", "No name");
 				helper.short_description.text = relationData.GetString("description", "No description");
 
-				var char1 = ResourceController.instance.LoadSprite(relationData.GetString("icon"));
-				helper.image.sprite = char1;
+				var portrait = ResourceController.instance.LoadSprite(relationData.GetString("icon"));
+				helper.image.sprite = portrait;
 
 				var relationValue = RelationController.instance.GetRelation(key);
 				// The value before the last sighted change. It is higher when the relation dropped.
@@ -102,8 +102,8 @@ public class ViewRelations : View {
 				if(statusHash.Keys.Count > 0){
 					foreach (string status in statusHash.Keys){
 						
-						var barChild = Instantiate(helper.dividerPrefab);
-						barChild.transform.SetParent(helper.dropDown.transform, false);
+						var divider = Instantiate(helper.dividerPrefab);
+						divider.transform.SetParent(helper.dropDown.transform, false);
 						
 						var eventChild = Instantiate(helper.eventPrefab);
 						eventChild.transform.SetParent(helper.dropDown.transform, false);
@@ -114,8 +114,8 @@ public class ViewRelations : View {
 						eventHelper.description.text = statusHash.GetString(status);
 					}
 
-					var barChild2 = Instantiate(helper.dividerPrefab);
-					barChild2.transform.SetParent(helper.dropDown.transform, false);
+					var lastDivider = Instantiate(helper.dividerPrefab);
+					lastDivider.transform.SetParent(helper.dropDown.transform, false);
 				}
 
 

@@ -30,10 +30,10 @@ namespace Game.Tests
             Assert.Equal(3, story.data.chapter);
             Assert.Equal("Music/x", story.data.music);
             Assert.Equal("No description yet", story.data.description);
-            Passage start = story.GetPassagyByName("Start");
+            Passage start = story.GetPassageByName("Start");
             Assert.Equal("Say \"hi\" [[Go->End]]", start.Text);
             Assert.Equal("a b", start.Tags);
-            Assert.Null(story.GetPassagyByName("start"));
+            Assert.Null(story.GetPassageByName("start"));
             Assert.Equal(1, story.GetTotalNrOfVictories());
         }
 
