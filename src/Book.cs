@@ -614,7 +614,7 @@ public partial class Book : MonoBehaviour
 
     ComponentResult AddImage(int arrayIndex, string t, string matchValue, float height, bool isOverPage, bool isRevealed)
     {
-        GameObject go = Instantiate(imagePrefabs[UnityEngine.Random.Range(0, imagePrefabs.Count)]) as GameObject;
+        GameObject go = Instantiate(imagePrefabs[UnityEngine.Random.Range(0, imagePrefabs.Count)]);
         PassagePhotoHelper pph = go.GetComponent<PassagePhotoHelper>();
         Image image = pph.photo;
 
@@ -632,7 +632,7 @@ public partial class Book : MonoBehaviour
             // Size is a placeholder; LoadImage resizes the texture to the decoded image.
             Texture2D tex = new Texture2D(2, 2);
             tex.LoadImage(story.embeddedTextureBytes[imageName]);
-            sprite = Sprite.Create(tex, new Rect(0f, 0f, (float)tex.width, (float)tex.height), new Vector2(0.5f, 0.5f));
+            sprite = Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0.5f, 0.5f));
             image.sprite = sprite;
         }
         else
@@ -664,7 +664,7 @@ public partial class Book : MonoBehaviour
 
     ComponentResult AddTrait(int arrayIndex, string t, string matchValue, float height, bool isOverPage, bool isRevealed)
     {
-        GameObject go = Instantiate(passageSkillPrefab) as GameObject;
+        GameObject go = Instantiate(passageSkillPrefab);
         go.transform.SetParent(isOverPage ? contentOver.transform : contentUnder.transform, false);
 
         PassageSkillHelper helper = go.GetComponent<PassageSkillHelper>();
@@ -751,7 +751,7 @@ public partial class Book : MonoBehaviour
 
     ComponentResult AddSkill(int arrayIndex, string t, string matchValue, float height, bool isOverPage, bool isRevealed)
     {
-        GameObject go = Instantiate(passageSkillPrefab) as GameObject;
+        GameObject go = Instantiate(passageSkillPrefab);
         go.transform.SetParent(isOverPage ? contentOver.transform : contentUnder.transform, false);
 
         PassageSkillHelper helper = go.GetComponent<PassageSkillHelper>();
@@ -791,7 +791,7 @@ public partial class Book : MonoBehaviour
 
     ComponentResult AddRetinue(int arrayIndex, string t, string matchValue, float height, bool isOverPage, bool isRevealed)
     {
-        GameObject go = Instantiate(passageRetinuePrefab) as GameObject;
+        GameObject go = Instantiate(passageRetinuePrefab);
         go.transform.SetParent(isOverPage ? contentOver.transform : contentUnder.transform, false);
 
         PassageRetinueHelper helper = go.GetComponent<PassageRetinueHelper>();
@@ -834,7 +834,7 @@ public partial class Book : MonoBehaviour
 
     ComponentResult AddDamage(int arrayIndex, string t, string matchValue, float height, bool isOverPage, bool isRevealed)
     {
-        GameObject go = Instantiate(passageDamagePrefab) as GameObject;
+        GameObject go = Instantiate(passageDamagePrefab);
         go.transform.SetParent(isOverPage ? contentOver.transform : contentUnder.transform, false);
 
         PassageDamageHelper helper = go.GetComponent<PassageDamageHelper>();
@@ -869,7 +869,7 @@ public partial class Book : MonoBehaviour
 
     ComponentResult AddRelation(int arrayIndex, string t, string matchValue, float height, bool isOverPage, bool isRevealed)
     {
-        GameObject go = Instantiate(passageRelationPrefab) as GameObject;
+        GameObject go = Instantiate(passageRelationPrefab);
         go.transform.SetParent(isOverPage ? contentOver.transform : contentUnder.transform, false);
 
         PassageRelationHelper helper = go.GetComponent<PassageRelationHelper>();
@@ -1009,7 +1009,7 @@ public partial class Book : MonoBehaviour
             return new ComponentResult(0, false);
         }
 
-        GameObject go = Instantiate(tmpPrefab) as GameObject;
+        GameObject go = Instantiate(tmpPrefab);
         PassageTextHelper helper = go.GetComponent<PassageTextHelper>();
         TextMeshProUGUI tmp = helper.tmp;
         tmp.font = FontController.instance.font;
@@ -1105,7 +1105,7 @@ public partial class Book : MonoBehaviour
             return new ComponentResult(height, false);
         }
 
-        GameObject go = Instantiate(passageSoundPrefab) as GameObject;
+        GameObject go = Instantiate(passageSoundPrefab);
         AudioSource audioSource = go.GetComponent<AudioSource>();
         audioSource.clip = audioClip;
 

@@ -39,7 +39,7 @@ public class FontController : MonoBehaviour
 	
 	private void Start()
 	{
-		int fontType = (int)PlayerPrefs.GetInt("fontType", 0);
+		int fontType = PlayerPrefs.GetInt("fontType", 0);
 		fontTypeDropdown.value = fontType;
 		OnChangeFontFamily(fontType);
 

@@ -159,7 +159,7 @@ public class ResourceController : MonoBehaviour
 	}
 
 	public AudioClip LoadSound(string name){
-		return (AudioClip)Resources.Load<AudioClip>(PATH_BASIC_SOUNDS + name);
+		return Resources.Load<AudioClip>(PATH_BASIC_SOUNDS + name);
 	}
 
 	public List<Story> GetStories()

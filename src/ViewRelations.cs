@@ -81,14 +81,14 @@ public class ViewRelations : View {
 				// uses the negative color.
 				if(sightedRelationValue < relationValue){
 					
-					helper.barFill.fillAmount = (float)sightedRelationValue / (float)RelationController.instance.maxRelation;
-					helper.sightedFill.fillAmount = (float)relationValue / (float)RelationController.instance.maxRelation;
+					helper.barFill.fillAmount = (float)sightedRelationValue / RelationController.instance.maxRelation;
+					helper.sightedFill.fillAmount = (float)relationValue / RelationController.instance.maxRelation;
 					helper.sightedFill.color = helper.sightedColorPositive;
 				
 				}else{
 					
-					helper.barFill.fillAmount = (float)relationValue / (float)RelationController.instance.maxRelation;
-					helper.sightedFill.fillAmount = (float)sightedRelationValue / (float)RelationController.instance.maxRelation;
+					helper.barFill.fillAmount = (float)relationValue / RelationController.instance.maxRelation;
+					helper.sightedFill.fillAmount = (float)sightedRelationValue / RelationController.instance.maxRelation;
 					helper.sightedFill.color = helper.sightedColorNegative;
 				}
 

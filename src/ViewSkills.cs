@@ -58,14 +58,14 @@ public class ViewSkills : View {
 				
 				if(sightedSkillValue < skillValue){
 					
-					helper.barFill.fillAmount = (float)sightedSkillValue / (float)SkillController.instance.maxSkill;
-					helper.sightedFill.fillAmount = (float)skillValue / (float)SkillController.instance.maxSkill;
+					helper.barFill.fillAmount = (float)sightedSkillValue / SkillController.instance.maxSkill;
+					helper.sightedFill.fillAmount = (float)skillValue / SkillController.instance.maxSkill;
 					helper.sightedFill.color = helper.sightedColorPositive;
 					
 				}else{
 					
-					helper.barFill.fillAmount = (float)skillValue / (float)SkillController.instance.maxSkill;
-					helper.sightedFill.fillAmount = (float)sightedSkillValue / (float)SkillController.instance.maxSkill;
+					helper.barFill.fillAmount = (float)skillValue / SkillController.instance.maxSkill;
+					helper.sightedFill.fillAmount = (float)sightedSkillValue / SkillController.instance.maxSkill;
 					helper.sightedFill.color = helper.sightedColorNegative;
 				}
 				
