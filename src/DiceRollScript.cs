@@ -28,7 +28,7 @@ public class DiceRollScript : MonoBehaviour
     public void TestRoll()
     {
         gameObject.SetActive(true);
-        StartRoll(Random.value > .5f ? true : false, "lancelot", () =>
+        StartRoll(Random.value > .5f, "lancelot", () =>
         {
             gameObject.SetActive(false);
         });

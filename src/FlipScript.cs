@@ -232,8 +232,7 @@ public class FlipScript : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDr
 
             if (normalizedY * normalizedY > (vertRange)*(vertRange))
             {
-                var tmp = new Vector2(normalizedX - canvasWidth, (vertRange) * Mathf.Sign(normalizedY));
-                v = tmp;
+                v = new Vector2(normalizedX - canvasWidth, (vertRange) * Mathf.Sign(normalizedY));
             }
             else
             {

@@ -182,11 +182,9 @@ public class FormatParser
         {
             UnityEngine.Debug.Log("Parse Set");
 
-            int start = startIndex + 0;
-            int index = -1;
-            index = text.IndexOf(")", start);
+            int index = text.IndexOf(")", startIndex);
 
-            string var = text.Substring(start + 5, index - start - 5);
+            string var = text.Substring(startIndex + 5, index - startIndex - 5);
             var = var.Trim();
 
             UnityEngine.Debug.Log("(set:" + var);
@@ -205,7 +203,7 @@ public class FormatParser
             }
             arr.Add(arrayVar.Value);
 
-            return text.Remove(start, index - start + 1);
+            return text.Remove(startIndex, index - startIndex + 1);
         }
 
         /// <summary>
@@ -262,28 +260,26 @@ public class FormatParser
         /// </summary>
         public static string ParseSet(string text, int startIndex, Hashtable variables)
         {
-            int start = startIndex + 0;
-            int index = -1;
-            index = text.IndexOf(")", start);
+            int index = text.IndexOf(")", startIndex);
 
             // A nested "(random:" or "(datamap:" closes its own parenthesis first. The tag end is
             // moved to the next ")" after that one. Example: "(set: $r to (random: 1, 6))" ends at
             // the second ")".
-            int randomIndex = text.IndexOf("(random:", start);
+            int randomIndex = text.IndexOf("(random:", startIndex);
             if (randomIndex > -1 && randomIndex < index)
             {
                 int firstRandomTailIndex = text.IndexOf(")", randomIndex);
                 index = text.IndexOf(")", firstRandomTailIndex + 1);
             }
 
-            int datamapIndex = text.IndexOf("(datamap:", start);
+            int datamapIndex = text.IndexOf("(datamap:", startIndex);
             if (datamapIndex > -1 && datamapIndex < index)
             {
                 int firstDatamapTailIndex = text.IndexOf(")", datamapIndex);
                 index = text.IndexOf(")", firstDatamapTailIndex + 1);
             }
 
-            string var = text.Substring(start + 5, index - start - 5);
+            string var = text.Substring(startIndex + 5, index - startIndex - 5);
             var = var.Trim();
 
             KeyValuePair<string, object> value = ParseSetVar(var, variables);
@@ -310,7 +306,7 @@ public class FormatParser
                 variables.Add(value.Key, value.Value);
             }
 
-            return text.Remove(start, index - start + 1);
+            return text.Remove(startIndex, index - startIndex + 1);
         }
 
         /// <summary>
@@ -459,18 +455,17 @@ public class FormatParser
         /// </summary>
         public static string ParseConditional(string text, int startIndex, Hashtable variables)
         {
-            int start = startIndex + 0;
-            if (start == -1)
+            if (startIndex == -1)
             {
                 return text;
             }
 
             // The branch must be chosen before the chain is removed, because both steps read the
             // original text positions.
-            string value = EvaluateConditionals(text, start, variables);
-            int conditionalEndIndex = FindConditionalEnd(text, start + 1) + 1;
-            text = text.Remove(start, conditionalEndIndex - start);
-            return text.Insert(start, value);
+            string value = EvaluateConditionals(text, startIndex, variables);
+            int conditionalEndIndex = FindConditionalEnd(text, startIndex + 1) + 1;
+            text = text.Remove(startIndex, conditionalEndIndex - startIndex);
+            return text.Insert(startIndex, value);
         }
 
         /// <summary>
@@ -1501,8 +1496,7 @@ public class FormatParser
                 split[index++] = Regex.Replace(value, @"""|&quot;", string.Empty);
             }
 
-            TextEffect textEffect;
-            textEffect = new TextEffect();
+            TextEffect textEffect = new TextEffect();
             if (split.Length == 3)
             {
                 textEffect = new TextEffect(split[1], split[2]);
@@ -1537,8 +1531,7 @@ public class FormatParser
                 split[i] = Regex.Replace(split[i], @"""|&quot;", string.Empty);
             }
 
-            SoundEffect soundEffect;
-            soundEffect = new SoundEffect();
+            SoundEffect soundEffect = new SoundEffect();
             if (split.Length == 2)
             {
                 if (split[1] == "stop")

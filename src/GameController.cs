@@ -165,8 +165,7 @@ public class GameController : MonoBehaviour
 			return;
 		}
 		
-		CheckPoint checkPoint;
-		checkPoint = new CheckPoint();
+		CheckPoint checkPoint = new CheckPoint();
 		ownedStories[story.Name] = checkPoint;
 
 		checkPoint.story = story;

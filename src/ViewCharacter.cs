@@ -74,8 +74,6 @@ public class ViewCharacter : View {
             return;
         }
 
-        int i = traitsSorted.Count;
-
         foreach (KeyValuePair<string, int> c in traitsSorted) {
             string trait = c.Key;
 
@@ -83,9 +81,6 @@ public class ViewCharacter : View {
             gameObject.transform.SetParent(this.traitContainer.transform, false);
 
             TraitBarHelper helper = gameObject.GetComponent<TraitBarHelper>();
-
-            int bg = c.Value;
-            int fg = c.Value;
 
             // Display text comes from story variables keyed by the trait name plus a suffix, e.g.
             // "$strength" reads "$strength_name".

@@ -51,13 +51,9 @@ public class ViewEpubs : View {
 
         checkpoints.Sort((CheckPoint cp1, CheckPoint cp2) => cp1.story.data.chapter.CompareTo(cp2.story.data.chapter));
 
-        StoryStatus lastStatus = StoryStatus.COMPLETED;
-
         foreach (CheckPoint checkpoint in checkpoints) {
             Story story = checkpoint.story;
-            // lastStatus is assigned here but not read in this method.
             this.RenderBigStory(story, checkpoint);
-            lastStatus = checkpoint.status;
         }
 
     }

@@ -333,12 +333,8 @@ public class ViewRegister : View {
 		return language != "Language";
 	}
 
-	/// <summary>
-	/// The initial value is overwritten by TryParse, which sets it to 0 on failure.
-	/// </summary>
 	bool ValidateYear(string year){
-		var i = 2220;
-		return Int32.TryParse(year, out i) && (i > 1900 && i < DateTime.Now.Year);
+		return Int32.TryParse(year, out var i) && (i > 1900 && i < DateTime.Now.Year);
 	}
 
 	bool ValidateMonth(int month){
@@ -346,8 +342,7 @@ public class ViewRegister : View {
 	}
 
 	bool ValidateDay(string day){
-		var i = 12;
-		return Int32.TryParse(day, out i) && (i > 0 && i < 32);
+		return Int32.TryParse(day, out var i) && (i > 0 && i < 32);
 	}
 
 	/// <summary>

@@ -35,9 +35,6 @@ public class ViewTales : View {
 		// Sorts by chapter in ascending order.
 		checkpoints.Sort((cp1, cp2) => cp1.story.data.chapter.CompareTo(cp2.story.data.chapter));
 
-		var previousStatus = StoryStatus.COMPLETED;
-
-
 		foreach(var checkpoint in checkpoints){
 
 			var story = checkpoint.story;
@@ -45,8 +42,6 @@ public class ViewTales : View {
 
 
 			RenderBigStory(story, checkpoint, interactable);
-
-			previousStatus = checkpoint.status;
 
 		}
 	}
