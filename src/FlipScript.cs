@@ -273,17 +273,16 @@ public class FlipScript : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDr
         Vector2 touchPos = new Vector2(rt.anchoredPosition.x, rt.anchoredPosition.y);
         float rot = Mathf.Atan2(touchPos.y, touchPos.x) - Mathf.PI / 2;
 
-        // Remaps the angle to the corner into the page's own rotation; 57.29578 converts radians
-        // to degrees.
+        // Remaps the angle to the corner into the page's own rotation.
         float percentage = 1 - rot / (Mathf.PI / 2);
         rot = Mathf.PI * 2 - (Mathf.PI * percentage);
 
-        rt.rotation = Quaternion.Euler(0, 0, 57.29578f * rot);
+        rt.rotation = Quaternion.Euler(0, 0, Mathf.Rad2Deg * rot);
 
         var v = rt.anchoredPosition;
         float rot2 = Mathf.Atan2(v.y, v.x);
 
-        centerRt.transform.rotation = Quaternion.Euler(0, 0, 57.29578f * rot2 + 180);
+        centerRt.transform.rotation = Quaternion.Euler(0, 0, Mathf.Rad2Deg * rot2 + 180);
 
         // Followers are moved at full speed now so the backside does not lag a frame behind the
         // sheet.

@@ -353,7 +353,7 @@ public class GameController : MonoBehaviour
 
 	private string GetSavePathForDefaultUser()
 	{
-		return(savedDataPath + "_1234" + "_" + savedVersion + savedSuffix);
+		return(savedDataPath + "_" + Pops.DEFAULT_USER_ID + "_" + savedVersion + savedSuffix);
 	}
 
 	#region URLs
